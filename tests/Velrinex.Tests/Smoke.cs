@@ -1,0 +1,1 @@
+namespace NorraVia.Core.Tests; public class Smoke { [Xunit.Fact] public void Runs() { } }
