@@ -1,1 +1,0 @@
-namespace NorraVia.Core.Tests; public class Smoke { [Xunit.Fact] public void Runs() { } }
