@@ -1,0 +1,31 @@
+// Part of the plain stand-in of RhinoCommon: Rhino.UI's panels (nothing is drawn; opening records the panel).
+using System;
+using System.Collections.Generic;
+
+namespace Rhino.UI;
+
+public static class Panels
+{
+    static readonly HashSet<Guid> open = new();
+    public static void OpenPanel(Guid panelId) { lock (open) open.Add(panelId); }
+    public static bool IsPanelVisible(Guid panelId) { lock (open) return open.Contains(panelId); }
+}
+
+public static class PanelIds
+{
+    static Guid G(int n) => new(0x7a5e1000 + n, 0x51a4, 0x4e0d, 0x9c, 0x3b, 0, 0, 0, 0, 0, (byte)n);
+    public static Guid ObjectProperties => G(1);
+    public static Guid Layers => G(2);
+    public static Guid Display => G(3);
+    public static Guid Materials => G(4);
+    public static Guid Environment => G(5);
+    public static Guid Texture => G(6);
+    public static Guid Libraries => G(7);
+    public static Guid Rendering => G(8);
+    public static Guid Sun => G(9);
+    public static Guid GroundPlane => G(10);
+    public static Guid LightManager => G(11);
+    public static Guid Notes => G(12);
+    public static Guid BoxEdit => G(13);
+    public static Guid FileExplorer => G(14);
+}
