@@ -121,16 +121,11 @@ public class Point : GeometryBase
 public class Hatch : GeometryBase
 {
     Curve[] loops = Array.Empty<Curve>();
-    public int PatternIndex { get; set; }
-    public static Hatch[] Create(Curve curve, int hatchPatternIndex, double rotationRadians, double scale, double tolerance) =>
-        curve != null && curve.IsClosed && curve.IsPlanar(tolerance)
-            ? new[] { new Hatch { loops = new[] { curve.DuplicateCurve() }, PatternIndex = hatchPatternIndex } }
-            : Array.Empty<Hatch>();
     public Curve[] Get3dCurves(bool outer) => loops.Where((c, i) => outer == (i == 0)).Select(c => c.DuplicateCurve()).ToArray();
     internal override void Deep() => loops = loops.Select(c => c.DuplicateCurve()).ToArray();
     public override bool Transform(Transform xform) => loops.All(c => c.Transform(xform));
     internal override IEnumerable<Point3d> BoxPoints() => loops.SelectMany(c => c.BoxPoints());
-    internal override IEnumerable<double> Data() => loops.SelectMany(c => c.Data()).Append(PatternIndex);
+    internal override IEnumerable<double> Data() => loops.SelectMany(c => c.Data());
 }
 
 public abstract class AnnotationBase : GeometryBase

@@ -174,7 +174,6 @@ public class SubD : GeometryBase
 {
     internal Mesh M;
     internal SubD(Mesh m) { M = m; }
-    public static SubD? CreateFromMesh(Mesh mesh) => mesh == null || mesh.Faces.Count == 0 ? null : new SubD(mesh.DuplicateMesh());
     public MeshVertexList Vertices => M.Vertices;
     public MeshFaceList Faces => M.Faces;
     public bool IsSolid => M.IsClosed;
