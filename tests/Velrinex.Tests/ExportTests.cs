@@ -13,9 +13,11 @@ namespace Velrinex.Tests;
 using Map = Dictionary<string, object>;
 
 [Collection("bridge")]
-public class ExportTests(Bridge bridge)
+public class ExportTests(Bridge bridge) : IDisposable
 {
   readonly string _dir = Directory.CreateTempSubdirectory("velrinex-out-").FullName;
+
+  public void Dispose() => Directory.Delete(_dir, true);
 
   Map Output(string prefix) => new() { ["dir"] = _dir, ["prefix"] = prefix };
 
