@@ -12,9 +12,8 @@ namespace Rhino.Commands
 
     public class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(Command c, RhinoDoc? d) { CommandEnglishName = c.EnglishName; Document = d; }
+        internal CommandEventArgs(Command c) { CommandEnglishName = c.EnglishName; }
         public string CommandEnglishName { get; }
-        public RhinoDoc? Document { get; }
     }
 
     public abstract class Command
@@ -27,7 +26,7 @@ namespace Rhino.Commands
         public static string[] GetCommandNames(bool english, bool loaded) { lock (Registered) return Registered.Values.Select(c => c.EnglishName).ToArray(); }
         internal static Command? Find(string name) { lock (Registered) return Registered.TryGetValue(name, out var c) ? c : null; }
         internal static void Register(Command c, bool add) { lock (Registered) if (add) Registered[c.EnglishName] = c; else Registered.Remove(c.EnglishName); }
-        internal static void OnBegin(Command c, RhinoDoc? d) => BeginCommand?.Invoke(c, new CommandEventArgs(c, d));
+        internal static void OnBegin(Command c) => BeginCommand?.Invoke(c, new CommandEventArgs(c));
         internal Result Go(RhinoDoc? d, RunMode m) => RunCommand(d!, m);
     }
 }

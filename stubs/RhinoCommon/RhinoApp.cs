@@ -105,7 +105,7 @@ namespace Rhino
             Result result;
             try
             {
-                Command.OnBegin(command, doc);
+                Command.OnBegin(command);
                 result = command.Go(doc, echo ? RunMode.Interactive : RunMode.Scripted);
             }
             catch (Exception e) { WriteLine(command.EnglishName + ": " + e.Message); result = Result.Failure; }

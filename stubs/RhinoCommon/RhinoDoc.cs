@@ -19,14 +19,12 @@ namespace Rhino
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc d, string f) : base(d) { FileName = f; }
-        public string FileName { get; }
+        internal DocumentOpenEventArgs(RhinoDoc d) : base(d) { }
     }
 
     public class DocumentSaveEventArgs : DocumentEventArgs
     {
-        internal DocumentSaveEventArgs(RhinoDoc d, string f) : base(d) { FileName = f; }
-        public string FileName { get; }
+        internal DocumentSaveEventArgs(RhinoDoc d) : base(d) { }
     }
 
     public partial class RhinoDoc : IDisposable, IUndoState, IUndoDelta
@@ -43,7 +41,6 @@ namespace Rhino
         uint _recordSerial;
         string? _path;
         string _notes = "";
-        bool _notesLocked;
         internal int CurrentLayer, CurrentLinetype;
 
         RhinoDoc(string? path)
@@ -72,11 +69,11 @@ namespace Rhino
         public string? Path => _path;
         public string Name => string.IsNullOrEmpty(_path) ? "" : System.IO.Path.GetFileName(_path);
         public bool Modified { get; set; }
-        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
-        public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceDegrees { get; set; } = 1.0;
+        public UnitSystem ModelUnitSystem { get; } = UnitSystem.Millimeters;
+        public double ModelAbsoluteTolerance { get; } = 0.001;
+        public double ModelAngleToleranceDegrees { get; } = 1.0;
         public string Notes { get => _notes; set { _notes = value ?? ""; Changed(); } }
-        public bool NotesLocked { get => _notesLocked; set { _notesLocked = value; Changed(); } }
+        public bool NotesLocked { get; }
 
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
@@ -90,7 +87,7 @@ namespace Rhino
         public StringTable Strings { get; }
         public LightTable Lights { get; }
 
-        public ObjectAttributes CreateDefaultAttributes() => new() { LayerIndex = CurrentLayer, Doc = this };
+        public ObjectAttributes CreateDefaultAttributes() => new() { LayerIndex = CurrentLayer };
         public MeshingParameters GetCurrentMeshingParameters() => MeshingParameters.Default;
 
         // Every change calls this: the document is modified and an open undo record holds a change.
@@ -122,7 +119,7 @@ namespace Rhino
                 if (!File.Exists(full)) return null;
                 doc = new RhinoDoc(full);
                 lock (Docs) Docs.Add(doc);
-                EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc, full));
+                EndOpenDocument?.Invoke(doc, new DocumentOpenEventArgs(doc));
             }
             Activate(doc);
             return doc;
@@ -155,7 +152,7 @@ namespace Rhino
             try { File.WriteAllText(_path, text.ToString()); }
             catch (Exception) { return false; }
             Modified = false;
-            EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, _path));
+            EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this));
             return true;
         }
 
@@ -198,16 +195,15 @@ namespace Rhino
 
         object[] SaveParts() => UndoParts.Select(p => p.SaveState()).ToArray();
 
-        object IUndoState.SaveState() => (_notes, _notesLocked, CurrentLayer, CurrentLinetype);
+        object IUndoState.SaveState() => (_notes, CurrentLayer, CurrentLinetype);
 
         void IUndoState.RestoreState(object state) => ((IUndoDelta)this).Revert(state, ((IUndoState)this).SaveState());
 
         void IUndoDelta.Revert(object target, object other)
         {
-            var (notes, locked, layer, linetype) = ((string, bool, int, int))target;
-            var (notes0, locked0, layer0, linetype0) = ((string, bool, int, int))other;
+            var (notes, layer, linetype) = ((string, int, int))target;
+            var (notes0, layer0, linetype0) = ((string, int, int))other;
             if (notes != notes0) _notes = notes;
-            if (locked != locked0) _notesLocked = locked;
             if (layer != layer0) { CurrentLayer = layer; OnTable(new LayerTableEventArgs { Document = this }); }
             if (linetype != linetype0) { CurrentLinetype = linetype; OnTable(new LinetypeTableEventArgs { Document = this }); }
         }
@@ -236,10 +232,10 @@ namespace Rhino
             else (kind == 0 ? AddRhinoObject : kind == 1 ? DeleteRhinoObject : UndeleteRhinoObject)?.Invoke(this, new RhinoObjectEventArgs(o));
         }
 
-        internal void OnSelect(bool select, List<RhinoObject> objects) =>
-            (select ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, select, objects.ToArray()));
+        internal void OnSelect(bool select) =>
+            (select ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this));
 
-        internal void OnDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
+        internal void OnDeselectAll() => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this));
 
         internal void OnTable(EventArgs e)
         {

@@ -34,9 +34,9 @@ namespace Rhino.Display
         public int Width { get; set; }
         public int Height { get; set; }
         public bool ScaleScreenItems { get; set; }
-        public bool DrawAxes { get; set; } = true;
-        public bool DrawGrid { get; set; } = true;
-        public bool DrawGridAxes { get; set; } = true;
+        public bool DrawAxes { get; set; }
+        public bool DrawGrid { get; set; }
+        public bool DrawGridAxes { get; set; }
         public bool TransparentBackground { get; set; }
 
         public Bitmap? CaptureToBitmap(RhinoView view)

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Display;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects
@@ -53,8 +52,6 @@ namespace Rhino.DocObjects.Tables
         long version;
         internal NamedViewTable(RhinoDoc doc) { this.doc = doc; doc.UndoParts.Add(this); }
         void Touch() { version = RhinoDoc.Stamp(); doc.Changed(); }
-        public int Count => list.Count;
-        public ViewInfo this[int index] => list[index];
         int Find(string name) => list.FindIndex(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
 
         // A name already in the table is replaced in place.

@@ -46,12 +46,10 @@ namespace Rhino.Display
     {
         internal RhinoView(RhinoDoc doc, string name, bool parallel, Point3d camera, Vector3d up, Plane cplane)
         {
-            Document = doc;
             ActiveViewport = new RhinoViewport(doc, name, parallel, camera, up, cplane);
         }
         public static event EventHandler<ViewEventArgs>? SetActive;
         internal static void RaiseSetActive(RhinoView v) => SetActive?.Invoke(null, new ViewEventArgs(v));
-        public RhinoDoc Document { get; }
         public RhinoViewport ActiveViewport { get; }
         public RhinoViewport MainViewport => ActiveViewport;
         public Guid ActiveViewportID => ActiveViewport.Id;
@@ -63,10 +61,10 @@ namespace Rhino.Display
         internal RhinoPageView(RhinoDoc doc, string name, int number, double width, double height)
             : base(doc, name, true, new Point3d(0, 0, 100), new Vector3d(0, 1, 0), Plane.WorldXY)
         { PageName = name; PageNumber = number; PageWidth = width; PageHeight = height; }
-        public string PageName { get; set; }
+        public string PageName { get; }
         public int PageNumber { get; }
-        public double PageWidth { get; set; }
-        public double PageHeight { get; set; }
+        public double PageWidth { get; }
+        public double PageHeight { get; }
         public RhinoViewport[] GetDetailViews() => Array.Empty<RhinoViewport>();
     }
 

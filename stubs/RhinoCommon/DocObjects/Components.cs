@@ -17,7 +17,7 @@ namespace Rhino.DocObjects
         public Color Color { get; set; } = Color.Black;
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
-        public bool IsExpanded { get; set; }
+        public bool IsExpanded { get; }
         public Guid ParentLayerId { get; set; }
         public int LinetypeIndex { get; set; }
         public Color PlotColor { get; set; } = Color.Black;

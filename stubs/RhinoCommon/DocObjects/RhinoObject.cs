@@ -40,7 +40,6 @@ namespace Rhino.DocObjects
 
     public class ObjectAttributes
     {
-        internal RhinoDoc? Doc;
         internal bool Idef;
         Dictionary<string, string> _user = new();
         List<int> _groups = new();
@@ -102,7 +101,6 @@ namespace Rhino.DocObjects
 
         public RenderMaterial? RenderMaterial
         {
-            get => Rm(Doc, MaterialIndex);
             set => MaterialIndex = value?.MaterialIndex ?? -1;
         }
 
@@ -248,7 +246,7 @@ namespace Rhino.DocObjects
         public bool HiddenObjects { get; set; }
         public bool DeletedObjects { get; set; }
         public bool ActiveObjects { get; set; } = true;
-        public bool ReferenceObjects { get; set; } = true;
+        public bool ReferenceObjects { get; set; }
         public bool IdefObjects { get; set; }
         public bool IncludeLights { get; set; }
     }
@@ -277,16 +275,13 @@ namespace Rhino.DocObjects
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc d, bool selected, RhinoObject[] objects) { Document = d; Selected = selected; RhinoObjects = objects; }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc d) { Document = d; }
         public RhinoDoc Document { get; }
-        public bool Selected { get; }
-        public RhinoObject[] RhinoObjects { get; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
-        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc d, int count) { Document = d; ObjectCount = count; }
+        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc d) { Document = d; }
         public RhinoDoc Document { get; }
-        public int ObjectCount { get; }
     }
 }

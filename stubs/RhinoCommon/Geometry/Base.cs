@@ -14,9 +14,7 @@ public abstract class GeometryBase
     public virtual GeometryBase Duplicate() { var g = (GeometryBase)MemberwiseClone(); g.Deep(); return g; }
     internal virtual void Deep() { }
     public abstract bool Transform(Transform xform);
-    public virtual bool IsValid => true;
     public BoundingBox GetBoundingBox(bool accurate) => new(BoxPoints());
-    public BoundingBox GetBoundingBox(Transform xform) => new(BoxPoints().Select(p => xform * p));
     public uint DataCRC(uint currentRemainder) => G.Crc(currentRemainder, Data());
     internal abstract IEnumerable<Point3d> BoxPoints();
     internal abstract IEnumerable<double> Data();
@@ -113,7 +111,6 @@ public class Point : GeometryBase
     public Point(Point3d location) { Location = location; }
     public Point3d Location { get; set; }
     public override bool Transform(Transform xform) { Location = xform * Location; return true; }
-    public override bool IsValid => Location.IsValid;
     internal override IEnumerable<Point3d> BoxPoints() => new[] { Location };
     internal override IEnumerable<double> Data() => G.D(Location);
 }
@@ -131,7 +128,7 @@ public class Hatch : GeometryBase
 public abstract class AnnotationBase : GeometryBase
 {
     public Plane Plane { get; set; } = Plane.WorldXY;
-    public string PlainText { get; set; } = "";
+    public string PlainText { get; } = "";
     public double TextHeight { get; set; } = 1;
     // A plain frame stands in for the laid-out text: 0.6 of the height per character wide.
     internal Point3d[] Frame()
@@ -166,7 +163,7 @@ public class InstanceReferenceGeometry : GeometryBase
 
 public class Light : GeometryBase
 {
-    public LightStyle LightStyle { get; set; } = LightStyle.WorldPoint;
+    public LightStyle LightStyle { get; } = LightStyle.WorldPoint;
     public bool IsEnabled { get; set; } = true;
     public double Intensity { get; set; } = 1;
     public Color Diffuse { get; set; } = Color.White;

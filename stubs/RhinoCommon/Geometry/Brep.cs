@@ -9,21 +9,18 @@ internal interface IFacets { IEnumerable<(Point3d a, Point3d b, Point3d c)> Tris
 
 public class BrepVertex : Point
 {
-    internal BrepVertex(Point3d location, int index) : base(location) { VertexIndex = index; }
-    public int VertexIndex { get; }
+    internal BrepVertex(Point3d location) : base(location) { }
 }
 
 public class BrepEdge : LineCurve
 {
-    internal BrepEdge(Point3d a, Point3d b, int index, int uses) : base(a, b) { EdgeIndex = index; Uses = uses; }
-    public int EdgeIndex { get; }
+    internal BrepEdge(Point3d a, Point3d b, int uses) : base(a, b) { Uses = uses; }
     internal int Uses { get; }
 }
 
 public class BrepFace
 {
-    internal BrepFace(int index) { FaceIndex = index; }
-    public int FaceIndex { get; }
+    internal BrepFace() { }
 }
 
 // A Brep here is a list of planar polygon faces over shared welded vertices; edges are the faces' sides.
@@ -87,11 +84,11 @@ public class Brep : GeometryBase, IFacets
         foreach (var q in Loops()) { var t = G.Tris(q); for (int i = 0; i + 2 < t.Count; i += 3) yield return (q[t[i]], q[t[i + 1]], q[t[i + 2]]); }
     }
 
-    public IReadOnlyList<BrepVertex> Vertices => P.Select((p, i) => new BrepVertex(p, i)).ToList();
-    public IReadOnlyList<BrepEdge> Edges { get { Topo(); return e!.Select((x, i) => new BrepEdge(P[x.a], P[x.b], i, use![i])).ToList(); } }
-    public IReadOnlyList<BrepFace> Faces => F.Select((f, i) => new BrepFace(i)).ToList();
+    public IReadOnlyList<BrepVertex> Vertices => P.Select(p => new BrepVertex(p)).ToList();
+    public IReadOnlyList<BrepEdge> Edges { get { Topo(); return e!.Select((x, i) => new BrepEdge(P[x.a], P[x.b], use![i])).ToList(); } }
+    public IReadOnlyList<BrepFace> Faces => F.Select(f => new BrepFace()).ToList();
     public bool IsSolid { get { Topo(); return F.Count > 0 && use!.All(c => c == 2); } }
-    public override bool IsValid => F.Count > 0;
+    public bool IsValid => F.Count > 0;
     public Point3d ClosestPoint(Point3d testPoint) => G.Closest(Tris(), testPoint);
     public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Edges.Where(x => !nakedOnly || x.Uses == 1).Select(x => (Curve)new LineCurve(x.Line)).ToArray();
 

@@ -1,6 +1,5 @@
 // Part of the plain stand-in of RhinoCommon: the curves of Rhino.Geometry (line, polyline, arc, NURBS by de Boor).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -168,7 +167,7 @@ public class LineCurve : Curve
     Point3d a, b;
     public LineCurve(Line line) { a = line.From; b = line.To; }
     public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
-    public Line Line { get => new(a, b); set { a = value.From; b = value.To; } }
+    public Line Line => new(a, b);
     public override Interval Domain => new(0, 1);
     public override Point3d PointAt(double t) => a + (b - a) * t;
     public override int Degree => 1;
@@ -190,7 +189,6 @@ public class PolylineCurve : Curve
         return p[i] + (p[i + 1] - p[i]) * (t - i);
     }
     public override int Degree => 1;
-    public override bool IsValid => p.Length >= 2;
     internal override Point3d[] Vs => p;
     internal override double[] Breaks() => Enumerable.Range(0, Math.Max(1, p.Length)).Select(i => (double)i).ToArray();
     public override NurbsCurve? ToNurbsCurve() => p.Length < 2 ? null : NurbsCurve.Make(1, Breaks(), p, null);
@@ -202,11 +200,9 @@ public class ArcCurve : Curve
     Arc a;
     public ArcCurve(Circle circle) : this(new Arc(circle, new Interval(0, 2 * Math.PI))) { }
     public ArcCurve(Arc arc) { a = arc; }
-    public Arc Arc => a;
     public override Interval Domain => a.AngleDomain;
     public override Point3d PointAt(double t) => a.PointAt(t);
     public override int Degree => 2;
-    public override bool IsValid => a.IsValid;
     public override bool IsClosed => a.IsCircle;
     internal override int Per => 64;
     internal override double[] Breaks() => new[] { a.AngleDomain.T0, a.AngleDomain.T1 };
@@ -222,14 +218,12 @@ public class ArcCurve : Curve
     }
 }
 
-public class NurbsCurveKnotList : IEnumerable<double>
+public class NurbsCurveKnotList
 {
     readonly double[] k;
     internal NurbsCurveKnotList(double[] knots) { k = knots; }
     public int Count => k.Length;
     public double this[int index] => k[index];
-    public IEnumerator<double> GetEnumerator() => ((IEnumerable<double>)k).GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class NurbsCurve : Curve

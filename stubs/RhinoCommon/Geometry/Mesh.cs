@@ -14,7 +14,6 @@ public struct MeshFace
     public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
     public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
     public bool IsQuad => C != D;
-    public bool IsTriangle => C == D;
 }
 
 public class MeshVertexList : List<Point3f>
@@ -98,7 +97,6 @@ public class Mesh : GeometryBase, IFacets
         if (Normals.Count > 0) Normals.ComputeNormals();
         return true;
     }
-    public override bool IsValid => Faces.Count > 0;
     internal override IEnumerable<Point3d> BoxPoints() => Vertices.Select(v => (Point3d)v);
     internal override IEnumerable<double> Data() => BoxPoints().SelectMany(G.D).Concat(Faces.SelectMany(f => new double[] { f.A, f.B, f.C, f.D }));
 

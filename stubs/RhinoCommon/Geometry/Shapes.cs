@@ -20,7 +20,6 @@ public struct Arc
     public double Radius { get; set; }
     public Interval AngleDomain { get; set; }
     public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
-    public Arc(Plane plane, double radius, double angleRadians) : this(new Circle(plane, radius), new Interval(0, angleRadians)) { }
     public Arc(Point3d start, Point3d point, Point3d end)
     {
         this = default;
@@ -39,8 +38,6 @@ public struct Arc
     public double Angle => AngleDomain.Length;
     public Point3d Center => Plane.Origin;
     public double Length => Radius * Math.Abs(Angle);
-    public Point3d StartPoint => PointAt(AngleDomain.T0);
-    public Point3d EndPoint => PointAt(AngleDomain.T1);
     public Point3d PointAt(double t) => new Circle(Plane, Radius).PointAt(t);
 }
 
@@ -65,11 +62,7 @@ public struct Ellipse
 
 public class Polyline : List<Point3d>
 {
-    public Polyline() { }
     public Polyline(IEnumerable<Point3d> points) : base(points) { }
-    public bool IsValid => Count >= 2;
-    public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) < 1e-9;
-    public double Length { get { double s = 0; for (int i = 1; i < Count; i++) s += this[i - 1].DistanceTo(this[i]); return s; } }
 }
 
 public struct Sphere

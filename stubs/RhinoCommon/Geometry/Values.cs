@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry;
 
-public struct Point3d : IEquatable<Point3d>
+public struct Point3d
 {
     internal const double U = -1.23432101234321e+308;
     public double X, Y, Z;
@@ -17,7 +17,6 @@ public struct Point3d : IEquatable<Point3d>
     public double DistanceTo(Point3d p) => (this - p).Length;
     public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Point3d operator -(Point3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator *(Point3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
     public static Point3d operator /(Point3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
@@ -26,17 +25,14 @@ public struct Point3d : IEquatable<Point3d>
     public static implicit operator Point3d(Point3f p) => new(p);
     public static explicit operator Vector3d(Point3d p) => new(p.X, p.Y, p.Z);
     public static explicit operator Point3d(Vector3d v) => new(v.X, v.Y, v.Z);
-    public bool Equals(Point3d p) => this == p;
     public override bool Equals(object? o) => o is Point3d p && this == p;
     public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
 public struct Vector3d
 {
     public double X, Y, Z;
     public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Vector3d(Vector3f v) : this(v.X, v.Y, v.Z) { }
     public static Vector3d XAxis => new(1, 0, 0);
     public static Vector3d YAxis => new(0, 1, 0);
     public static Vector3d ZAxis => new(0, 0, 1);
@@ -56,8 +52,6 @@ public struct Vector3d
     public static Vector3d operator *(double s, Vector3d a) => a * s;
     public static Vector3d operator /(Vector3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
     public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-    public static implicit operator Vector3d(Vector3f v) => new(v);
-    public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
 public struct Point3f
@@ -84,7 +78,7 @@ public struct Interval
     public double ParameterAt(double s) => T0 + s * (T1 - T0);
 }
 
-public struct Transform : IEquatable<Transform>
+public struct Transform
 {
     double[] m;
     double[] M => m ??= new double[16];
@@ -93,7 +87,6 @@ public struct Transform : IEquatable<Transform>
     public static Transform Identity => new(1);
     public static Transform Translation(Vector3d v) => Translation(v.X, v.Y, v.Z);
     public static Transform Translation(double x, double y, double z) { var t = Identity; t.m[3] = x; t.m[7] = y; t.m[11] = z; return t; }
-    public static Transform Scale(Point3d c, double s) { var t = new Transform(s); t.m[3] = c.X - s * c.X; t.m[7] = c.Y - s * c.Y; t.m[11] = c.Z - s * c.Z; return t; }
     public bool IsValid { get { if (m == null) return false; foreach (var d in m) if (!double.IsFinite(d)) return false; return m[12] != 0 || m[13] != 0 || m[14] != 0 || m[15] != 0; } }
     public bool IsIdentity => Equals(Identity);
     internal double Det3 => M[0] * (m[5] * m[10] - m[6] * m[9]) - m[1] * (m[4] * m[10] - m[6] * m[8]) + m[2] * (m[4] * m[9] - m[5] * m[8]);
@@ -116,10 +109,6 @@ public struct Transform : IEquatable<Transform>
         return new(m[0] * v.X + m[1] * v.Y + m[2] * v.Z, m[4] * v.X + m[5] * v.Y + m[6] * v.Z, m[8] * v.X + m[9] * v.Y + m[10] * v.Z);
     }
     public bool Equals(Transform o) { for (int i = 0; i < 16; i++) if (M[i] != o.M[i]) return false; return true; }
-    public override bool Equals(object? o) => o is Transform t && Equals(t);
-    public override int GetHashCode() { var h = new HashCode(); foreach (var d in M) h.Add(d); return h.ToHashCode(); }
-    public static bool operator ==(Transform a, Transform b) => a.Equals(b);
-    public static bool operator !=(Transform a, Transform b) => !a.Equals(b);
     internal double[] Values => (double[])M.Clone();
 }
 
@@ -147,7 +136,6 @@ public struct BoundingBox
         Max = new(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
     }
     public void Union(BoundingBox other) { if (other.IsValid) { Union(other.Min); Union(other.Max); } }
-    public bool Transform(Transform t) { if (!IsValid) return false; var c = GetCorners(); this = Unset; foreach (var p in c) Union(t * p); return true; }
 }
 
 public struct Plane
@@ -193,7 +181,6 @@ public struct Line
     public Point3d From { get; set; }
     public Point3d To { get; set; }
     public Line(Point3d from, Point3d to) { From = from; To = to; }
-    public double Length => From.DistanceTo(To);
     public Vector3d Direction => To - From;
     public bool IsValid => From.IsValid && To.IsValid && From != To;
     public Point3d PointAt(double t) => From + (To - From) * t;

@@ -94,7 +94,6 @@ namespace Rhino.Render
         readonly RhinoDoc doc;
         List<RenderMaterial> list = new();
         internal RenderMaterialTable(RhinoDoc doc) { this.doc = doc; doc.UndoParts.Add(this); }
-        public int Count => list.Count;
         internal bool Contains(RenderMaterial m) => list.Contains(m);
 
         public bool Add(RenderMaterial material)
@@ -177,8 +176,8 @@ namespace Rhino.Render
         public double Longitude { get => V.Get<double>(); set => V.Set(value); }
         public double North { get => V.Get<double>(); set => V.Set(value); }
         public double Intensity { get => V.Get<double>(); set => V.Set(value); }
-        public double TimeZone { get => V.Get<double>(); set => V.Set(value); }
-        public bool DaylightSavingOn { get => V.Get<bool>(); set => V.Set(value); }
+        public double TimeZone => V.Get<double>();
+        public bool DaylightSavingOn => V.Get<bool>();
     }
 
     public sealed class GroundPlane : DocumentSetting

@@ -23,7 +23,7 @@ namespace Rhino.DocObjects.Tables
             var o = RhinoObject.Of(g);
             var a = attributes?.Duplicate() ?? D.CreateDefaultAttributes();
             if (D.Layers.Get(a.LayerIndex) is not { IsDeleted: false }) a.LayerIndex = D.CurrentLayer;
-            (a.Doc, a.Idef) = (D, idef);
+            a.Idef = idef;
             (o.Id, o.D, o.G, o.A) = (Guid.NewGuid(), D, g, a);
             All.Add(o);
             _ids[o.Id] = o;
@@ -68,7 +68,7 @@ namespace Rhino.DocObjects.Tables
 
         internal void SetAttributes(RhinoObject o, ObjectAttributes a)
         {
-            (a.Doc, a.Idef, o.A) = (D, o.A.Idef, a);
+            (a.Idef, o.A) = (o.A.Idef, a);
             if (a.Mode != ObjectMode.Normal) o.Sel = false;
             D.Changed();
             D.OnObject(4, o);
@@ -132,7 +132,7 @@ namespace Rhino.DocObjects.Tables
                 count++;
                 if (o.Sel != select) { o.Sel = select; changed.Add(o); }
             }
-            if (changed.Count > 0) D.OnSelect(select, changed);
+            if (changed.Count > 0) D.OnSelect(select);
             return count;
         }
 
@@ -140,7 +140,7 @@ namespace Rhino.DocObjects.Tables
         {
             var selected = All.Where(o => o.Sel).ToList();
             foreach (var o in selected) o.Sel = false;
-            if (selected.Count > 0) D.OnDeselectAll(selected.Count);
+            if (selected.Count > 0) D.OnDeselectAll();
             return selected.Count;
         }
 

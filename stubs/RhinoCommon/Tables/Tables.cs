@@ -123,8 +123,6 @@ namespace Rhino.DocObjects.Tables
             return l.Index;
         }
 
-        public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
-
         // The current layer stays visible and unlocked.
         internal bool Commit(Layer l)
         {
@@ -336,8 +334,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition? Find(Guid instanceId, bool ignoreDeletedInstanceDefinitions) =>
             P.L.FirstOrDefault(x => x.Id == instanceId && !(ignoreDeletedInstanceDefinitions && x.IsDeleted));
 
-        public InstanceDefinition? Find(string instanceDefinitionName) => P.L.FirstOrDefault(x => !x.IsDeleted && Same(x.Name, instanceDefinitionName));
-
         public bool Modify(int idefIndex, string newName, string newDescription, bool quiet)
         {
             if (Get(idefIndex) is not { IsDeleted: false } x || Taken(newName, idefIndex)) return false;
@@ -494,7 +490,6 @@ namespace Rhino.DocObjects.Tables
         public int Count => P.L.Count;
         public string? GetKey(int i) => i >= 0 && i < Count ? P.L[i].Key : null;
         public string? GetValue(int i) => i >= 0 && i < Count ? P.L[i].Value : null;
-        public string? GetValue(string key) => At(key) is var i and >= 0 ? P.L[i].Value : null;
 
         // Hands back the value the key had.
         public string? SetString(string key, string value)
@@ -524,7 +519,6 @@ namespace Rhino.DocObjects.Tables
         internal LightTable(RhinoDoc doc) { D = doc; Sun = new Sun(doc); }
         public Sun Sun { get; }
         List<LightObject> All => D.Objects.All.OfType<LightObject>().ToList();
-        public int Count => All.Count;
         public int Add(Light light) => Add(light, null);
 
         public int Add(Light light, ObjectAttributes? attributes)
