@@ -100,7 +100,7 @@ internal static class Host
       var home = Environment.GetEnvironmentVariable("HOME") ?? "";
       return Path.Combine(home, "Library", "Application Support", "Velrinex", "rhino");
     }
-    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Velrinex", "rhino");
+    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Velrinex", "rhino");
   }
 
   static string LoadToken(string file)

@@ -31,7 +31,6 @@ public sealed class Bridge
 
   public Bridge()
   {
-    Directory.CreateDirectory(DataDir);
     Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
     Doc = OnUi(() => RhinoDoc.Create(null));
     OnUi(() => PlugIn.Load(typeof(Host).Assembly));
