@@ -99,6 +99,15 @@ public class ReadTests(Bridge bridge)
     Assert.Equal("layer", attributes["color_source"]);
     Assert.Equal("layer", attributes["material_source"]);
     Assert.Contains(o.Box.ToString(), (string)list[0]["report"]);
+    // A mesh as a user's model holds one: a unit cube of six quads.
+    var cube = new Mesh();
+    for (int i = 0; i < 8; i++) cube.Vertices.Add(300 + (i & 1), i >> 1 & 1, i >> 2);
+    foreach (var f in new[] { (0, 2, 3, 1), (4, 5, 7, 6), (0, 1, 5, 4), (2, 6, 7, 3), (0, 4, 6, 2), (1, 3, 7, 5) })
+      cube.Faces.AddFace(f.Item1, f.Item2, f.Item3, f.Item4);
+    var mesh = Bridge.OnUi(() => bridge.Doc.Objects.AddMesh(cube));
+    var facts = (Dictionary<string, object>)Maps(bridge.Ok("details", D("ids", L(mesh.ToString())))["objects"])[0]["geometry"];
+    Assert.Equal((8.0, 6.0, true), ((double)facts["vertices"], (double)facts["faces"], (bool)facts["closed"]));
+    Assert.Equal((6.0, 1.0), (Math.Round((double)facts["area"], 9), Math.Round((double)facts["volume"], 9)));
     var (status, body) = bridge.Call("details", D("ids", Enumerable.Range(0, 201).Select(_ => (object)Guid.NewGuid().ToString()).ToList()));
     Assert.Equal((400, "bad_request"), (status, body["code"]));
   }
