@@ -117,12 +117,11 @@ public class Point : GeometryBase
 
 public class Hatch : GeometryBase
 {
-    Curve[] loops = Array.Empty<Curve>();
-    public Curve[] Get3dCurves(bool outer) => loops.Where((c, i) => outer == (i == 0)).Select(c => c.DuplicateCurve()).ToArray();
-    internal override void Deep() => loops = loops.Select(c => c.DuplicateCurve()).ToArray();
-    public override bool Transform(Transform xform) => loops.All(c => c.Transform(xform));
-    internal override IEnumerable<Point3d> BoxPoints() => loops.SelectMany(c => c.BoxPoints());
-    internal override IEnumerable<double> Data() => loops.SelectMany(c => c.Data());
+    // Nothing here makes a hatch, so it holds no loops.
+    public Curve[] Get3dCurves(bool outer) => Array.Empty<Curve>();
+    public override bool Transform(Transform xform) => true;
+    internal override IEnumerable<Point3d> BoxPoints() => Array.Empty<Point3d>();
+    internal override IEnumerable<double> Data() => Array.Empty<double>();
 }
 
 public abstract class AnnotationBase : GeometryBase
