@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry;
 
-public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+public enum MeshType { Render = 1 }
 public enum LightStyle { None, CameraDirectional, CameraPoint, CameraSpot, WorldDirectional, WorldPoint, WorldSpot, Ambient, WorldLinear, WorldRectangular }
 
 public abstract class GeometryBase

@@ -19,7 +19,6 @@ public abstract class Curve : GeometryBase
     public Point3d PointAtStart => PointAt(Domain.T0);
     public Point3d PointAtEnd => PointAt(Domain.T1);
     public virtual bool IsClosed => Vs is not { Length: < 4 } && PointAtStart.DistanceTo(PointAtEnd) < 1e-9;
-    public Curve DuplicateCurve() => (Curve)Duplicate();
     public static Curve? CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.ControlPoint(points.ToList(), degree);
     public static Curve? CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Interpolate(points.ToList(), degree);
 
