@@ -165,9 +165,10 @@ internal static class Ops
 
         if (failure != null)
         {
-            // When at least one operation ran, a single undo takes back the whole record. When
-            // none ran, the record is empty and nothing is undone.
-            if (results.Count > 0) UndoRoute.Run(doc, false);
+            // When at least one operation ran, or the failing one changed something before it
+            // failed, a single undo takes back the whole record. Otherwise the record is empty
+            // and nothing is undone.
+            if (results.Count > 0 || state.Journal.Dirty) UndoRoute.Run(doc, false);
             state.Editor = null;
             // Any change left behind after the rollback is flushed as Rhino's, not the editor's,
             // so the failed edit leaves nothing in its name.
@@ -564,7 +565,9 @@ internal static class Ops
                     "Rhino refused to copy " + id + ".");
             var attributes = doc.Objects.FindId(copy).Attributes.Duplicate();
             attributes.LayerIndex = index;
-            doc.Objects.ModifyAttributes(copy, attributes, true);
+            if (!doc.Objects.ModifyAttributes(copy, attributes, true))
+                throw new BridgeError(422, "rejected",
+                    "Rhino refused to move the copy of " + id + " to the layer.");
             made.Add(copy);
         }
         // This reply lists only the new copies, as plain objects, and has no "created" key.

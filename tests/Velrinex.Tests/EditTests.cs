@@ -201,6 +201,11 @@ public class EditTests(Bridge bridge)
     var sets = ((L)bridge.Ok($"changes?document={bridge.Doc.RuntimeSerialNumber}&since={before}")["sets"]).Cast<D>();
     Assert.DoesNotContain(sets, s => (string)s["key"] == failKey || (string)s["source"] == "editor");
     Assert.Equal(404, bridge.Call("ops/" + failKey).Status);
+    var (kept, locked) = (Box(24), Box(26));
+    bridge.Ops(O("op", "rh.visibility", "ids", Ids(locked), "locked", true));
+    Assert.Equal(422, bridge.Call("ops", O("key", Guid.NewGuid().ToString("N"), "operations",
+      new L { O("op", "rh.delete", "ids", Ids(kept, locked)) })).Status);
+    Assert.NotNull(Rec(kept));
 
     (status, body) = bridge.Call("ops", O("key", Guid.NewGuid().ToString("N"), "operations", new L { O("op", "rh.nothing") }));
     Assert.Equal((422, "unsupported"), (status, (string)body["code"]));
