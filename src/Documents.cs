@@ -229,7 +229,7 @@ namespace NorraVia.Bridge
         // Read off Rhino's own inCommand() — agents watch for RHINO-level silence, not the daemon's.
         public static (int Depth, string Prompt, bool Dialog) CommandState()
         {
-            var depth = RhinoApp.InCommand;
+            var depth = RhinoApp.InCommand();
             var prompt = depth > 0 ? RhinoApp.CommandPrompt ?? "" : "";   // may hand back NULL
             // Dialog is true only inside a command whose prompt is empty. An empty prompt outside
             // a command is plain idle.

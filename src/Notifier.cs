@@ -54,9 +54,10 @@ namespace NorraVia.Bridge
             object documentValue;
             if (JsonFields.Has(body, "document") && (documentValue = body["document"]) is double dbl)
                 serial = (uint)dbl;
-            // The id is the port, path and serial joined as text, so subscribing again with the
-            // same values replaces the entry and renews its expiry instead of adding a duplicate.
-            string id = port + path + serial;
+            // The id is the port, serial and path joined as text with separators, so subscribing
+            // again with the same values replaces the entry and renews its expiry instead of
+            // adding a duplicate, and different values never make the same id.
+            string id = port + ":" + serial + ":" + path;
             lock (Gate)
                 Subscribers[id] = new Subscriber
                 {

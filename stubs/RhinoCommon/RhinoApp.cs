@@ -35,7 +35,7 @@ namespace Rhino
         static Command? _last;
 
         public static Version Version { get; } = new(8, 0, 0, 0);
-        public static int InCommand => _depth;
+        public static int InCommand() => _depth;
         public static string CommandPrompt { get; private set; } = "Command";
         public static bool CommandWindowCaptureEnabled { get; set; }
         public static string CommandHistoryWindowText { get { lock (Gate) return History.ToString(); } }
