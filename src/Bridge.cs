@@ -179,9 +179,7 @@ namespace NorraVia.Bridge
                     "That document is not open in Rhino.");
             request.Query.TryGetValue("since", out string sinceText);
             long.TryParse(sinceText, out long since);
-            ValueTuple<bool, List<ChangeSet>> since2 = state.Journal.Since(since);
-            bool complete = since2.Item1;
-            List<ChangeSet> sets = since2.Item2;
+            (bool complete, List<ChangeSet> sets) = state.Journal.Since(since);
             return new Dictionary<string, object>
             {
                 ["complete"] = complete,
@@ -367,7 +365,7 @@ namespace NorraVia.Bridge
             string script = JsonFields.NeedStr(body, "script");
             string key = JsonFields.Str(body, "key", Guid.NewGuid().ToString("N"));
             string label = JsonFields.Str(body, "label", script);
-            ValueTuple<RhinoDoc, DocState> started = Ui.Run(() =>
+            (RhinoDoc target, DocState targetState) = Ui.Run(() =>
             {
                 RhinoDoc doc = Documents.Resolve(body);
                 DocState state = Documents.Find(doc)
@@ -377,9 +375,7 @@ namespace NorraVia.Bridge
                 state.Editor = (key, label);
                 return (doc, state);
             });
-            RhinoDoc target = started.Item1;
-            DocState state2 = started.Item2;
-            Ui.Post(() => Execute(target, state2, script, key));
+            Ui.Post(() => Execute(target, targetState, script, key));
             return new Dictionary<string, object> { ["posted"] = true, ["key"] = key };
         }
 

@@ -8,8 +8,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using NorraVia.Core;
 
-using RhinoDocument = Rhino.RhinoDoc;
-
 namespace NorraVia.Bridge;
 
 /// <summary>
@@ -123,7 +121,7 @@ internal sealed class ExportJob
   public bool Slice(int budgetMs)
   {
     // The document is looked up again on every slice, since it can close between slices.
-    var doc = RhinoDocument.FromRuntimeSerialNumber(_serial)
+    var doc = RhinoDoc.FromRuntimeSerialNumber(_serial)
       ?? throw new BridgeError(404, "no_document", "The document closed during the export.");
     var watch = Stopwatch.StartNew();
     while (_cursor < _ids.Count)
@@ -183,7 +181,7 @@ internal sealed class ExportJob
     };
   }
 
-  GlbNode NodeFor(RhinoDocument doc, RhinoObject obj)
+  GlbNode NodeFor(RhinoDoc doc, RhinoObject obj)
   {
     var attributes = obj.Attributes;
     var layer = attributes.LayerIndex >= 0 && attributes.LayerIndex < doc.Layers.Count
@@ -206,7 +204,7 @@ internal sealed class ExportJob
     return node;
   }
 
-  void Append(RhinoDocument doc, GlbNode node, RhinoObject obj, Transform xform, int depth)
+  void Append(RhinoDoc doc, GlbNode node, RhinoObject obj, Transform xform, int depth)
   {
     if (obj is InstanceObject instance)
     {
@@ -269,7 +267,7 @@ internal sealed class ExportJob
   /// </summary>
   static float[] Edge(float[] c) { var f = Face(c); return new[] { f[0] * 0.35f, f[1] * 0.35f, f[2] * 0.35f, 1f }; }
 
-  static float[] ColorOf(RhinoDocument doc, RhinoObject obj)
+  static float[] ColorOf(RhinoDoc doc, RhinoObject obj)
   {
     var attributes = obj.Attributes;
     var color = attributes.DrawColor(doc);
@@ -295,13 +293,8 @@ internal sealed class ExportJob
     {
       if (curve is null) continue;
       if (curve.IsLinear(_tolerance)) { lines.Add(new[] { curve.PointAtStart, curve.PointAtEnd }); continue; }
-      Polyline? polyline;
       var converted = curve.ToPolyline(_tolerance, ChordAngleRadians, 0.0, 0.0);
-      if (converted is not null && converted.TryGetPolyline(out var poly) && poly.Count <= MaxLinePointsPerCurve)
-        polyline = poly;
-      else
-        polyline = null;
-      if (polyline is not null)
+      if (converted is not null && converted.TryGetPolyline(out var polyline) && polyline.Count <= MaxLinePointsPerCurve)
       {
         lines.Add(polyline.ToArray());
         continue;

@@ -51,9 +51,8 @@ namespace NorraVia.Bridge
             // gets 30, and one for 100000 gets 86400.
             double ttl = Math.Max(30.0, Math.Min(86400.0, JsonFields.Num(body, "ttl_s", 3600)));
             uint? serial = null;
-            object documentValue;
-            if (JsonFields.Has(body, "document") && (documentValue = body["document"]) is double dbl)
-                serial = (uint)dbl;
+            if (JsonFields.Has(body, "document") && body["document"] is double number)
+                serial = (uint)number;
             // The id is the port, serial and path joined as text with separators, so subscribing
             // again with the same values replaces the entry and renews its expiry instead of
             // adding a duplicate, and different values never make the same id.
