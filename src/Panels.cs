@@ -62,7 +62,7 @@ internal static class Panels
             "layouts" => Layouts(doc),
             "notes" => new Dictionary<string, object?> { ["text"] = doc.Notes ?? "", ["locked"] = doc.NotesLocked },
             "document_text" => DocumentText(doc),
-            "history" => Rhino.RhinoApp.CommandHistoryWindowText ?? "",
+            "history" => RhinoApp.CommandHistoryWindowText ?? "",
             "lights" => Lights(doc),
             "sun" => Sun(doc),
             "ground_plane" => GroundPlane(doc),
@@ -361,17 +361,16 @@ internal static class Panels
     private static Dictionary<string, object?> UpdateMaterial(RhinoDoc doc, Dictionary<string, object?> op)
     {
         RenderMaterial m = FindMaterial(doc, Id(op));
-        const RenderContent.ChangeContexts doc_ = RenderContent.ChangeContexts.Program;
         // The parameter writes sit between BeginChange and EndChange so they land as one program
         // change. The finally closes the bracket even if a number is missing.
-        m.BeginChange(doc_);
+        m.BeginChange(RenderContent.ChangeContexts.Program);
         try
         {
             if (Has(op, "name")) m.Name = Str(op, "name");
             var diffuse = Numbers(op, "color", 3);
             // The colour is written to the render content's "diffuse" parameter, not to a
             // Material. Reading it back later goes through ToMaterial.
-            if (diffuse is not null) m.SetParameter("diffuse", new Rhino.Display.Color4f(ToColor(diffuse)));
+            if (diffuse is not null) m.SetParameter("diffuse", new Color4f(ToColor(diffuse)));
             if (Has(op, "transparency")) m.SetParameter("transparency", NeedNum(op, "transparency"));
             if (Has(op, "shine")) m.SetParameter("shine", NeedNum(op, "shine"));
         }
@@ -427,10 +426,9 @@ internal static class Panels
     private static Dictionary<string, object?> UpdateSun(RhinoDoc doc, Dictionary<string, object?> op)
     {
         Sun s = doc.Lights.Sun;
-        const RenderContent.ChangeContexts doc_ = RenderContent.ChangeContexts.Program;
         // Same bracket as the safe frame. A bad "latitude" still leaves an earlier "azimuth"
         // applied, because EndChange always runs.
-        s.BeginChange(doc_);
+        s.BeginChange(RenderContent.ChangeContexts.Program);
         try
         {
             if (Has(op, "enabled")) s.Enabled = Flag(op, "enabled");
@@ -449,8 +447,7 @@ internal static class Panels
     private static Dictionary<string, object?> UpdateGroundPlane(RhinoDoc doc, Dictionary<string, object?> op)
     {
         Rhino.Render.GroundPlane g = doc.GroundPlane;
-        const RenderContent.ChangeContexts doc_ = RenderContent.ChangeContexts.Program;
-        g.BeginChange(doc_);
+        g.BeginChange(RenderContent.ChangeContexts.Program);
         try
         {
             if (Has(op, "enabled")) g.Enabled = Flag(op, "enabled");
@@ -467,10 +464,9 @@ internal static class Panels
     {
         RenderSettings settings = doc.RenderSettings;
         SafeFrame f = settings.SafeFrame;
-        const RenderContent.ChangeContexts doc_ = RenderContent.ChangeContexts.Program;
         // EndChange runs in finally, so the change bracket closes even when NeedNum throws partway
         // through. Fields set before the throw stay set.
-        f.BeginChange(doc_);
+        f.BeginChange(RenderContent.ChangeContexts.Program);
         try
         {
             if (Has(op, "enabled")) f.Enabled = Flag(op, "enabled");
@@ -498,7 +494,7 @@ internal static class Panels
 
     private static Dictionary<string, object?> UpdateFocalBlur(RhinoDoc doc, Dictionary<string, object?> op)
     {
-        Rhino.Display.RhinoViewport viewport = ActiveView(doc).ActiveViewport;
+        RhinoViewport viewport = ActiveView(doc).ActiveViewport;
         // Only the active viewport is read and changed, the same one FocalBlur reports under
         // "view".
         ViewInfo info = new(viewport);

@@ -313,9 +313,9 @@ internal static class Reads
 
         void Add(string? text)
         {
-            foreach (char byte_ in text ?? "")
+            foreach (char character in text ?? "")
             {
-                hash ^= byte_;
+                hash ^= character;
                 hash *= 16777619;
             }
             // A 0xff step closes every field, so ("ab", "c") and ("a", "bc") hash differently. A
