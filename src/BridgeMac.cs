@@ -28,20 +28,20 @@ namespace NorraVia.Bridge
             return Outcome ?? false;
         }
 
-        public static Rhino.Commands.Result Step(bool redo)
+        public static Result Step(bool redo)
         {
             RhinoDoc doc = RhinoDoc.FromRuntimeSerialNumber(Target);
-            if (doc == null) return Rhino.Commands.Result.Failure;
+            if (doc == null) return Result.Failure;
             Outcome = redo ? doc.Redo() : doc.Undo();
             doc.Views.Redraw();
-            return Rhino.Commands.Result.Nothing;
+            return Result.Nothing;
         }
     }
 
     public sealed class VelrinexUndoCommand : Command
     {
         public override string EnglishName { get { return "VelrinexUndo"; } }
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             return UndoRoute.Step(false);
         }
@@ -50,7 +50,7 @@ namespace NorraVia.Bridge
     public sealed class VelrinexRedoCommand : Command
     {
         public override string EnglishName { get { return "VelrinexRedo"; } }
-        protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             return UndoRoute.Step(true);
         }

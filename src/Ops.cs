@@ -766,7 +766,7 @@ internal static class Ops
     }
 
     /// The layers that are neither deleted nor referenced.
-    static System.Collections.Generic.IEnumerable<Layer> Live(RhinoDoc doc) =>
+    static IEnumerable<Layer> Live(RhinoDoc doc) =>
         doc.Layers.Where(l => !l.IsDeleted && !l.IsReference);
 
     /// Solo turns one layer and its ancestors on and every other layer off.
@@ -910,7 +910,7 @@ internal static class Ops
     /// Returns every point given, with at least the required number. Each point must be a list of
     /// exactly three doubles.
     /// </summary>
-    static System.Collections.Generic.List<Point3d> Points(Dictionary<string, object> op, int least)
+    static List<Point3d> Points(Dictionary<string, object> op, int least)
     {
         var items = JsonFields.Items(op, "points")
             ?? throw BridgeError.BadRequest("Missing \"points\"");
@@ -918,7 +918,7 @@ internal static class Ops
             throw BridgeError.BadRequest("At least " + least + " points are needed");
         return items.Select(i =>
         {
-            var v = i as System.Collections.Generic.List<object>;
+            var v = i as List<object>;
             // Cast<double> throws on anything that is not a boxed double, and Apply reports that
             // as a 422.
             var coordinate = v?.Cast<double>().ToArray();
@@ -1028,9 +1028,9 @@ internal static class Ops
                 var corners = Points(op, 3);
                 // Three points make a triangle. Four or more use only the first four.
                 var brep = corners.Count == 3
-                    ? Rhino.Geometry.Brep.CreateFromCornerPoints(corners[0], corners[1], corners[2],
+                    ? Brep.CreateFromCornerPoints(corners[0], corners[1], corners[2],
                         doc.ModelAbsoluteTolerance)
-                    : Rhino.Geometry.Brep.CreateFromCornerPoints(corners[0], corners[1], corners[2],
+                    : Brep.CreateFromCornerPoints(corners[0], corners[1], corners[2],
                         corners[3], doc.ModelAbsoluteTolerance);
                 return brep is null ? Guid.Empty : table.AddBrep(brep, attributes);
             }
