@@ -24,14 +24,14 @@ namespace NorraVia.Bridge
         private static readonly object Gate = new object();
         private static readonly Dictionary<uint, DocState> States = new();
 
-        // The board: the picture itself. Poll-first (#430) — a watcher that prefers events
+        // The board: the picture itself. Poll-first — a watcher that prefers events
         // still needs a truthful poll when a stream drops, so this is the equal of the push.
         private static volatile Dictionary<string, object>? _board;
         public static Dictionary<string, object>? Board => _board;
         private static DateTime _boardAt = DateTime.MinValue;
         private const double BoardRefreshSeconds = 1.0;
 
-        // Command state, tracked off Rhino's own inCommand() (#432): push, otherwise
+        // Command state, tracked off Rhino's own inCommand(): push, otherwise
         // unchanged replies publish nothing and a watcher thinks Rhino is idle.
         private static string _lastPrompt = "";
         private static int _lastDepth;
@@ -41,7 +41,7 @@ namespace NorraVia.Bridge
         private static string _activeView = "";
 
         // What a document event reply carries, bounded: an agent visits 200, not 12k.
-        // The ring holds 5000 (#433); the reply may name 2000 — a watcher that needs
+        // The ring holds 5000; the reply may name 2000 — a watcher that needs
         // more reads /bridge/events?since=.
         private const int EventIdCap = 2000;
         private const int SelectionCap = 2000;
@@ -60,10 +60,10 @@ namespace NorraVia.Bridge
             RhinoDoc.DeleteRhinoObject += (_, e) => Guard(() => Touch(e.TheObject?.Document, e.ObjectId));
             RhinoDoc.UndeleteRhinoObject += (_, e) => Guard(() => Touch(e.TheObject?.Document, e.ObjectId));
             RhinoDoc.ReplaceRhinoObject += (_, e) => Guard(() => Touch(e.Document, e.ObjectId));
-            // Layer / material assignment goes through ModifyObjectAttributes (#435).
+            // Layer / material assignment goes through ModifyObjectAttributes.
             RhinoDoc.ModifyObjectAttributes += (_, e) => Guard(() => Touch(e.Document, (e.RhinoObject as ModelComponent)?.Id ?? Guid.Empty));
 
-            // Tables are journaled as names and must invalidate too (#435).
+            // Tables are journaled as names and must invalidate too.
             RhinoDoc.LayerTableEvent += (_, e) => Guard(() => TouchTable(e.Document, "layers"));
             RhinoDoc.MaterialTableEvent += (_, e) => Guard(() => TouchTable(e.Document, "materials"));
             RhinoDoc.InstanceDefinitionTableEvent += (_, e) => Guard(() => TouchTable(e.Document, "blocks"));
@@ -78,7 +78,7 @@ namespace NorraVia.Bridge
             RhinoView.SetActive += (_, e) => _activeView = e.View?.ActiveViewport?.Name ?? "";
 
             // Adopt the documents already open, including any reopened from last session:
-            // "called into existence" then "opened" would be the same file twice (#431).
+            // "called into existence" then "opened" would be the same file twice.
             Ui.Post(() =>
             {
                 // Documents already open are adopted silently; only the board is published
@@ -184,7 +184,7 @@ namespace NorraVia.Bridge
                     ? docs.FirstOrDefault(x => x.RuntimeSerialNumber == (uint)d)      // wires carry JSON doubles
                     : named is string s ? docs.FirstOrDefault(x => SamePath(x.Path, s))
                     : null;
-                // Not open is a FACT — the file may exist and simply not be loaded (#443).
+                // Not open is a FACT — the file may exist and simply not be loaded.
                 return hit ?? throw new BridgeError(404, "no_document", "That document is not open in Rhino.");
             }
             // With nothing named, one open document is picked implicitly. Zero is reported as not
@@ -247,12 +247,12 @@ namespace NorraVia.Bridge
             // When an editor is set it overrides the source, and its two parts fill the editor
             // fields. Otherwise those fields are null.
             var set = state.Journal.Flush(id => Exists(doc, id), editor.HasValue ? "editor" : source,
-                editor.HasValue ? editor.Value.Item2 : null, editor.HasValue ? editor.Value.Item1 : null, UnixNow());
+                editor?.label, editor?.key, UnixNow());
             if (set is null) return null;
             var wire = set.ToWire(EventIdCap);
             // With a set of 2500 ids the reply names the first 2000 and ids_capped is true. With
             // exactly 2000 it is false.
-            wire["ids_capped"] = set.Size > EventIdCap;     // ids are only the first 2000 — fetch the ring, not the id (#406)
+            wire["ids_capped"] = set.Size > EventIdCap;     // ids are only the first 2000 — fetch the ring, not the id
             Notifier.Publish("doc-changed", state.Serial, wire);
             PublishBoard(force: true);
             return set;
@@ -290,7 +290,7 @@ namespace NorraVia.Bridge
                 }
             }
 
-            // Change only — a watcher needs transitions (#432).
+            // Change only — a watcher needs transitions.
             if (depth != _lastDepth || prompt != _lastPrompt)
             {
                 _lastDepth = depth; _lastPrompt = prompt;
@@ -345,7 +345,7 @@ namespace NorraVia.Bridge
                     ["title"] = doc.Name ?? "",
                     ["units"] = doc.ModelUnitSystem.ToString(),
                     ["revision"] = state.Journal.Revision,
-                    ["counter"] = state.Journal.Counter,   // monotone edit tick (#438) — what "what changed since my snapshot" diffs against
+                    ["counter"] = state.Journal.Counter,   // monotone edit tick — what "what changed since my snapshot" diffs against
                     ["session"] = state.Journal.Session,   // who minted the counter, so the diff knows when its base is dead
                     ["saves"] = state.Saves,
                     ["modified"] = doc.Modified,
