@@ -213,7 +213,7 @@ namespace Rhino.DocObjects.Tables
 
     public sealed class LinetypeTable : DocTable<Linetype>
     {
-        static readonly (string, string)[] Defaults =
+        static readonly (string Name, string Pattern)[] Defaults =
         {
             ("Border", "1,-0.5,1,-0.5,0,-0.5"), ("Center", "2,-0.5,0.5,-0.5"), ("DashDot", "1,-0.25,0,-0.25"),
             ("Dashed", "1,-0.5"), ("Dots", "0,-0.5"), ("Hidden", "0.5,-0.25"),
@@ -257,7 +257,7 @@ namespace Rhino.DocObjects.Tables
 
         public void LoadDefaultLinetypes()
         {
-            var missing = Defaults.Where(d => Find(d.Item1) < 0).ToList();
+            var missing = Defaults.Where(d => Find(d.Name) < 0).ToList();
             foreach (var (name, pattern) in missing)
             {
                 var l = Linetype.CreateFromPatternString(pattern, false)!;
