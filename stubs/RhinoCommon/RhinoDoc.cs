@@ -145,7 +145,7 @@ namespace Rhino
         {
             if (string.IsNullOrEmpty(_path)) return false;
             var text = new StringBuilder("; a document of the plain stand-in of Rhino\nunits " + ModelUnitSystem + "\n");
-            foreach (var l in Layers.P.L.Where(l => !l.IsDeleted)) text.Append($"layer {l.Id} {l.FullPath}\n");
+            foreach (var l in Layers.Part.Items.Where(l => !l.IsDeleted)) text.Append($"layer {l.Id} {l.FullPath}\n");
             foreach (var o in Objects.All.Where(o => !o.IsDeleted))
                 text.Append($"object {o.Id} {o.ObjectType} layer {o.A.LayerIndex} name {o.A.Name}\n");
             if (_notes.Length > 0) text.Append("notes ").Append(_notes.Replace("\n", "\\n")).Append('\n');

@@ -12,7 +12,7 @@ namespace Rhino.DocObjects
     // A layer from doc.Layers is a copy: CommitChanges writes it back to its table.
     public class Layer : ModelComponent
     {
-        internal LayerTable? T;
+        internal LayerTable? Table;
         internal int Sort;
         public Color Color { get; set; } = Color.Black;
         public bool IsVisible { get; set; } = true;
@@ -26,14 +26,14 @@ namespace Rhino.DocObjects
         public bool ModelIsVisible { get; set; } = true;
         public bool PerViewportIsVisibleInNewDetails { get; set; } = true;
         public bool IsReference => false;
-        public string FullPath => T?.PathOf(this) ?? Name ?? "";
+        public string FullPath => Table?.PathOf(this) ?? Name ?? "";
         public RenderMaterial? RenderMaterial
         {
-            get => ObjectAttributes.Rm(T?.Doc, RenderMaterialIndex);
+            get => ObjectAttributes.Rm(Table?.Doc, RenderMaterialIndex);
             set => RenderMaterialIndex = value?.MaterialIndex ?? -1;
         }
         public SectionStyle? GetCustomSectionStyle() => null;
-        public bool CommitChanges() => T != null && T.Commit(this);
+        public bool CommitChanges() => Table != null && Table.Commit(this);
     }
 
     public class SectionStyle { }
@@ -41,12 +41,12 @@ namespace Rhino.DocObjects
     // Dashes and gaps in model units; a pattern string lists them with gaps negative ("1,-0.5").
     public class Linetype : ModelComponent
     {
-        internal double[] Seg = Array.Empty<double>();
+        internal double[] Segments = Array.Empty<double>();
         public int LinetypeIndex => Index;
         public bool IsReference => false;
-        public double PatternLength => Seg.Sum(Math.Abs);
+        public double PatternLength => Segments.Sum(Math.Abs);
         public string PatternString(bool millimeters) =>
-            string.Join(",", Seg.Select((v, i) => (i % 2 == 0 ? v : -v).ToString("R", CultureInfo.InvariantCulture)));
+            string.Join(",", Segments.Select((v, i) => (i % 2 == 0 ? v : -v).ToString("R", CultureInfo.InvariantCulture)));
 
         public static Linetype? CreateFromPatternString(string patternString, bool millimeters)
         {
@@ -55,7 +55,7 @@ namespace Rhino.DocObjects
             for (int i = 0; i < parts.Length; i++)
                 if (!double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || !double.IsFinite(v)) return null;
                 else seg[i] = Math.Abs(v);
-            return seg.Any(v => v > 0) ? new Linetype { Seg = seg } : null;
+            return seg.Any(v => v > 0) ? new Linetype { Segments = seg } : null;
         }
     }
 
@@ -71,15 +71,15 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition : ModelComponent
     {
-        internal RhinoDoc D = null!;
-        internal Guid[] Objs = Array.Empty<Guid>();
+        internal RhinoDoc Doc = null!;
+        internal Guid[] ObjectIds = Array.Empty<Guid>();
         public string Description { get; internal set; } = "";
         public InstanceDefinitionUpdateType UpdateType => InstanceDefinitionUpdateType.Static;
-        public int ObjectCount => Objs.Length;
-        public RhinoObject[] GetObjects() => Objs.Select(D.Objects.FindId).Where(o => o != null).ToArray()!;
+        public int ObjectCount => ObjectIds.Length;
+        public RhinoObject[] GetObjects() => ObjectIds.Select(Doc.Objects.FindId).Where(o => o != null).ToArray()!;
 
         // 0: the instances in the model; otherwise also those inside other block definitions.
-        public InstanceObject[] GetReferences(int wheretoLook) => D.Objects.All.OfType<InstanceObject>()
+        public InstanceObject[] GetReferences(int wheretoLook) => Doc.Objects.All.OfType<InstanceObject>()
             .Where(o => !o.IsDeleted && (wheretoLook != 0 || !o.A.Idef) && o.R.ParentIdefId == Id).ToArray();
     }
 

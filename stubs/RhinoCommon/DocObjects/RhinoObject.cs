@@ -34,7 +34,7 @@ namespace Rhino.DocObjects
         public int Index { get; internal set; } = -1;
         public string? Name { get; set; }
         public bool IsDeleted { get; internal set; }
-        internal long V; // stamped by its table when changed in place, so undo knows what a record changed
+        internal long Version; // stamped by its table when changed in place, so undo knows what a record changed
         internal T Dup<T>() where T : ModelComponent => (T)MemberwiseClone();
     }
 
@@ -121,17 +121,17 @@ namespace Rhino.DocObjects
 
     public class RhinoObject : ModelComponent
     {
-        internal RhinoDoc D = null!;
+        internal RhinoDoc Doc = null!;
         internal GeometryBase G = null!;
         internal ObjectAttributes A = null!;
-        internal MeshingParameters? Mp;
-        internal bool Sel;
+        internal MeshingParameters? MeshParameters;
+        internal bool Selected;
 
         internal RhinoObject() { }
         internal static RhinoObject Of(GeometryBase g) =>
             g is InstanceReferenceGeometry ? new InstanceObject() : g is Light ? new LightObject() : new RhinoObject();
 
-        public RhinoDoc Document => D;
+        public RhinoDoc Document => Doc;
         public GeometryBase Geometry => G;
         public ObjectAttributes Attributes => A;
         public new string Name => A.Name;
@@ -176,7 +176,7 @@ namespace Rhino.DocObjects
             Line($"Object ID: {Id}");
             Line($"Object type: {ShortDescription(false)}");
             Line($"Object name: {A.Name}");
-            Line($"Layer name: {D.Layers.Get(A.LayerIndex)?.FullPath}");
+            Line($"Layer name: {Doc.Layers.Get(A.LayerIndex)?.FullPath}");
             if (A.Mode != ObjectMode.Normal) Line($"State: {A.Mode}");
             switch (G)
             {
@@ -195,28 +195,28 @@ namespace Rhino.DocObjects
         internal virtual BoundingBox Box() => G.GetBoundingBox(true);
 
         public Material GetMaterial(bool frontMaterial) =>
-            D.Materials[A.MatIndex(D)] is { IsDeleted: false } m ? m : new Material();
+            Doc.Materials[A.MatIndex(Doc)] is { IsDeleted: false } m ? m : new Material();
 
-        public RenderMaterial? RenderMaterial => ObjectAttributes.Rm(D, A.MatIndex(D));
+        public RenderMaterial? RenderMaterial => ObjectAttributes.Rm(Doc, A.MatIndex(Doc));
 
         public Mesh[] GetMeshes(MeshType meshType)
         {
             var brep = G switch { Brep b => b, Extrusion x => x.ToBrep(), Surface f => f.ToBrep(), _ => null };
-            return brep == null ? Array.Empty<Mesh>() : Mesh.CreateFromBrep(brep, Mp ?? D.GetCurrentMeshingParameters()) ?? Array.Empty<Mesh>();
+            return brep == null ? Array.Empty<Mesh>() : Mesh.CreateFromBrep(brep, MeshParameters ?? Doc.GetCurrentMeshingParameters()) ?? Array.Empty<Mesh>();
         }
 
         public MeshingParameters? GetRenderMeshParameters(bool returnDocumentParametersIfUnset) =>
-            Mp ?? (returnDocumentParametersIfUnset ? D.GetCurrentMeshingParameters() : null);
+            MeshParameters ?? (returnDocumentParametersIfUnset ? Doc.GetCurrentMeshingParameters() : null);
 
         // Null goes back to the document's meshing; only objects that are meshed to render take it.
-        public bool SetRenderMeshParameters(MeshingParameters? mp) => D.Objects.SetMesh(this, mp);
+        public bool SetRenderMeshParameters(MeshingParameters? mp) => Doc.Objects.SetMesh(this, mp);
     }
 
     public class InstanceObject : RhinoObject
     {
         internal InstanceObject() { }
         internal InstanceReferenceGeometry R => (InstanceReferenceGeometry)G;
-        public InstanceDefinition? InstanceDefinition => D.InstanceDefinitions.Find(R.ParentIdefId, true);
+        public InstanceDefinition? InstanceDefinition => Doc.InstanceDefinitions.Find(R.ParentIdefId, true);
         public Transform InstanceXform => R.Xform;
 
         internal override BoundingBox Box()
@@ -262,7 +262,7 @@ namespace Rhino.DocObjects
     {
         internal RhinoReplaceObjectEventArgs(RhinoObject o) { NewRhinoObject = o; }
         public RhinoObject NewRhinoObject { get; }
-        public RhinoDoc Document => NewRhinoObject.D;
+        public RhinoDoc Document => NewRhinoObject.Doc;
         public Guid ObjectId => NewRhinoObject.Id;
     }
 
@@ -270,7 +270,7 @@ namespace Rhino.DocObjects
     {
         internal RhinoModifyObjectAttributesEventArgs(RhinoObject o) { RhinoObject = o; }
         public RhinoObject RhinoObject { get; }
-        public RhinoDoc Document => RhinoObject.D;
+        public RhinoDoc Document => RhinoObject.Doc;
     }
 
     public class RhinoObjectSelectionEventArgs : EventArgs

@@ -15,12 +15,12 @@ public abstract class GeometryBase
     internal virtual void Deep() { }
     public abstract bool Transform(Transform xform);
     public BoundingBox GetBoundingBox(bool accurate) => new(BoxPoints());
-    public uint DataCRC(uint currentRemainder) => G.Crc(currentRemainder, Data());
+    public uint DataCRC(uint currentRemainder) => GeometryMath.Crc(currentRemainder, Data());
     internal abstract IEnumerable<Point3d> BoxPoints();
     internal abstract IEnumerable<double> Data();
 }
 
-internal static class G
+internal static class GeometryMath
 {
     internal const int Seg = 48;
     static readonly uint[] T = Enumerable.Range(0, 256).Select(n => { uint c = (uint)n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; return c; }).ToArray();
@@ -112,7 +112,7 @@ public class Point : GeometryBase
     public Point3d Location { get; set; }
     public override bool Transform(Transform xform) { Location = xform * Location; return true; }
     internal override IEnumerable<Point3d> BoxPoints() => new[] { Location };
-    internal override IEnumerable<double> Data() => G.D(Location);
+    internal override IEnumerable<double> Data() => GeometryMath.D(Location);
 }
 
 public class Hatch : GeometryBase
@@ -142,7 +142,7 @@ public abstract class AnnotationBase : GeometryBase
         Plane = p; TextHeight *= s; return true;
     }
     internal override IEnumerable<Point3d> BoxPoints() => Frame();
-    internal override IEnumerable<double> Data() => G.D(Plane).Append(TextHeight).Concat(PlainText.Select(c => (double)c));
+    internal override IEnumerable<double> Data() => GeometryMath.D(Plane).Append(TextHeight).Concat(PlainText.Select(c => (double)c));
 }
 
 public class TextEntity : AnnotationBase
@@ -170,5 +170,5 @@ public class Light : GeometryBase
     public Vector3d Direction { get; set; } = -Vector3d.ZAxis;
     public override bool Transform(Transform xform) { Location = xform * Location; Direction = xform * Direction; return true; }
     internal override IEnumerable<Point3d> BoxPoints() => new[] { Location };
-    internal override IEnumerable<double> Data() => G.D(new[] { Location, (Point3d)Direction }).Concat(new double[] { (int)LightStyle, IsEnabled ? 1 : 0, Intensity, Diffuse.ToArgb() });
+    internal override IEnumerable<double> Data() => GeometryMath.D(new[] { Location, (Point3d)Direction }).Concat(new double[] { (int)LightStyle, IsEnabled ? 1 : 0, Intensity, Diffuse.ToArgb() });
 }

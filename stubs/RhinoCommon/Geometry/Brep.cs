@@ -49,7 +49,7 @@ public class Brep : GeometryBase, IFacets
             if (loop.Count >= 3) b.F.Add(loop.ToArray());
         }
         if (b.F.Count == 0) return null;
-        if (b.IsSolid && G.Signed(b.Tris()) < 0) b.Flip();
+        if (b.IsSolid && GeometryMath.Signed(b.Tris()) < 0) b.Flip();
         return b;
     }
 
@@ -81,7 +81,7 @@ public class Brep : GeometryBase, IFacets
     IEnumerable<(Point3d a, Point3d b, Point3d c)> IFacets.Tris() => Tris();
     internal IEnumerable<(Point3d a, Point3d b, Point3d c)> Tris()
     {
-        foreach (var q in Loops()) { var t = G.Tris(q); for (int i = 0; i + 2 < t.Count; i += 3) yield return (q[t[i]], q[t[i + 1]], q[t[i + 2]]); }
+        foreach (var q in Loops()) { var t = GeometryMath.Tris(q); for (int i = 0; i + 2 < t.Count; i += 3) yield return (q[t[i]], q[t[i + 1]], q[t[i + 2]]); }
     }
 
     public IReadOnlyList<BrepVertex> Vertices => P.Select(p => new BrepVertex(p)).ToList();
@@ -89,7 +89,7 @@ public class Brep : GeometryBase, IFacets
     public IReadOnlyList<BrepFace> Faces => F.Select(f => new BrepFace()).ToList();
     public bool IsSolid { get { Topo(); return F.Count > 0 && use!.All(c => c == 2); } }
     public bool IsValid => F.Count > 0;
-    public Point3d ClosestPoint(Point3d testPoint) => G.Closest(Tris(), testPoint);
+    public Point3d ClosestPoint(Point3d testPoint) => GeometryMath.Closest(Tris(), testPoint);
     public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Edges.Where(x => !nakedOnly || x.Uses == 1).Select(x => (Curve)new LineCurve(x.Line)).ToArray();
 
     // Closes each planar loop of naked edges with one face (none for a loop through every vertex).
@@ -109,7 +109,7 @@ public class Brep : GeometryBase, IFacets
             var l = new List<int>(); int v = s;
             while (seen.Add(v) && nx.TryGetValue(v, out int w)) { l.Add(v); v = w; }
             var pts = l.Select(i => P[i]).ToList();
-            if (v == s && l.Count >= 3 && l.Count < P.Count && G.Planar(pts, Math.Max(tolerance, 1e-9), out _)) caps.Add(pts);
+            if (v == s && l.Count >= 3 && l.Count < P.Count && GeometryMath.Planar(pts, Math.Max(tolerance, 1e-9), out _)) caps.Add(pts);
         }
         return caps.Count == 0 ? null : Make(Loops().Cast<IList<Point3d>>().Concat(caps));
     }
@@ -127,7 +127,7 @@ public class Brep : GeometryBase, IFacets
     static Brep? Corners(params Point3d[] q)
     {
         double per = q.Select((p, i) => p.DistanceTo(q[(i + 1) % q.Length])).Sum();
-        return q.All(p => p.IsValid) && G.Newell(q).Length > 1e-12 * per * per ? Make(new[] { q }) : null;
+        return q.All(p => p.IsValid) && GeometryMath.Newell(q).Length > 1e-12 * per * per ? Make(new[] { q }) : null;
     }
 
     public override bool Transform(Transform xform)
@@ -138,13 +138,13 @@ public class Brep : GeometryBase, IFacets
     }
     internal override void Deep() { P = new(P); F = new(F); }
     internal override IEnumerable<Point3d> BoxPoints() => P;
-    internal override IEnumerable<double> Data() => G.D(P).Concat(F.SelectMany(f => f.Select(i => (double)i).Append(-1)));
+    internal override IEnumerable<double> Data() => GeometryMath.D(P).Concat(F.SelectMany(f => f.Select(i => (double)i).Append(-1)));
 }
 
 public class Surface : GeometryBase
 {
-    internal Brep B;
-    internal Surface(Brep b) { B = b; }
+    internal Brep Brep;
+    internal Surface(Brep b) { Brep = b; }
     // The profile's polyline swept along the direction: one planar quad per segment.
     public static Surface? CreateExtrusion(Curve profile, Vector3d direction)
     {
@@ -153,29 +153,29 @@ public class Surface : GeometryBase
         var b = Brep.Make(Enumerable.Range(0, p.Count - 1).Select(i => (IList<Point3d>)new[] { p[i], p[i + 1], p[i + 1] + direction, p[i] + direction }));
         return b == null ? null : new Surface(b);
     }
-    public Brep ToBrep() => (Brep)B.Duplicate();
-    internal override void Deep() => B = (Brep)B.Duplicate();
-    public override bool Transform(Transform xform) => B.Transform(xform);
-    internal override IEnumerable<Point3d> BoxPoints() => B.BoxPoints();
-    internal override IEnumerable<double> Data() => B.Data();
+    public Brep ToBrep() => (Brep)Brep.Duplicate();
+    internal override void Deep() => Brep = (Brep)Brep.Duplicate();
+    public override bool Transform(Transform xform) => Brep.Transform(xform);
+    internal override IEnumerable<Point3d> BoxPoints() => Brep.BoxPoints();
+    internal override IEnumerable<double> Data() => Brep.Data();
 }
 
 public class Extrusion : Surface
 {
     internal Extrusion(Brep b) : base(b) { }
-    public Curve[] GetWireframe() => B.DuplicateEdgeCurves(false);
+    public Curve[] GetWireframe() => Brep.DuplicateEdgeCurves(false);
 }
 
 // A SubD is held as its control net.
 public class SubD : GeometryBase
 {
-    internal Mesh M;
-    internal SubD(Mesh m) { M = m; }
-    public MeshVertexList Vertices => M.Vertices;
-    public MeshFaceList Faces => M.Faces;
-    public bool IsSolid => M.IsClosed;
-    internal override void Deep() => M = M.DuplicateMesh();
-    public override bool Transform(Transform xform) => M.Transform(xform);
-    internal override IEnumerable<Point3d> BoxPoints() => M.BoxPoints();
-    internal override IEnumerable<double> Data() => M.Data();
+    internal Mesh Mesh;
+    internal SubD(Mesh m) { Mesh = m; }
+    public MeshVertexList Vertices => Mesh.Vertices;
+    public MeshFaceList Faces => Mesh.Faces;
+    public bool IsSolid => Mesh.IsClosed;
+    internal override void Deep() => Mesh = Mesh.DuplicateMesh();
+    public override bool Transform(Transform xform) => Mesh.Transform(xform);
+    internal override IEnumerable<Point3d> BoxPoints() => Mesh.BoxPoints();
+    internal override IEnumerable<double> Data() => Mesh.Data();
 }

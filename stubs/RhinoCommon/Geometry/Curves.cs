@@ -105,7 +105,7 @@ public abstract class Curve : GeometryBase
         var p = Pts(Per); var l = new Line(p[0], p[^1]);
         return l.IsValid && p.All(q => l.ClosestPoint(q, true).DistanceTo(q) <= tolerance);
     }
-    public bool IsPlanar(double tolerance = 1e-9) => G.Planar(Pts(Per), tolerance, out _);
+    public bool IsPlanar(double tolerance = 1e-9) => GeometryMath.Planar(Pts(Per), tolerance, out _);
     public bool TryGetPolyline(out Polyline polyline) { polyline = Vs is { } v ? new Polyline(v) : null!; return Vs != null; }
     bool OnCircle(Arc a, double tolerance)
     {
@@ -158,7 +158,7 @@ public abstract class Curve : GeometryBase
         }
         return r;
     }
-    internal override IEnumerable<double> Data() => G.D(Pts(Per)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
+    internal override IEnumerable<double> Data() => GeometryMath.D(Pts(Per)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
 }
 
 public class LineCurve : Curve

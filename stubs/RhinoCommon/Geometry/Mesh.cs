@@ -33,15 +33,15 @@ public class MeshFaceList : List<MeshFace>
 
 public class MeshVertexNormalList : List<Vector3f>
 {
-    internal Mesh M;
-    internal MeshVertexNormalList(Mesh m) { M = m; }
+    internal Mesh Mesh;
+    internal MeshVertexNormalList(Mesh m) { Mesh = m; }
     // Area-weighted sum of the normals of the faces around each vertex.
     public bool ComputeNormals()
     {
-        var n = new Vector3d[M.Vertices.Count];
-        foreach (var f in M.Faces)
+        var n = new Vector3d[Mesh.Vertices.Count];
+        foreach (var f in Mesh.Faces)
         {
-            Point3d a = M.Vertices[f.A], b = M.Vertices[f.B], c = M.Vertices[f.C], d = M.Vertices[f.D];
+            Point3d a = Mesh.Vertices[f.A], b = Mesh.Vertices[f.B], c = Mesh.Vertices[f.C], d = Mesh.Vertices[f.D];
             var w = f.IsQuad ? Vector3d.CrossProduct(c - a, d - b) : Vector3d.CrossProduct(b - a, c - a);
             n[f.A] += w; n[f.B] += w; n[f.C] += w; if (f.IsQuad) n[f.D] += w;
         }
@@ -83,7 +83,7 @@ public class Mesh : GeometryBase, IFacets
             return n.Count > 0 && n.Values.All(c => c == 2);
         }
     }
-    public Point3d ClosestPoint(Point3d testPoint) => G.Closest(((IFacets)this).Tris(), testPoint);
+    public Point3d ClosestPoint(Point3d testPoint) => GeometryMath.Closest(((IFacets)this).Tris(), testPoint);
     public Mesh DuplicateMesh() => (Mesh)Duplicate();
     internal override void Deep()
     {
@@ -98,7 +98,7 @@ public class Mesh : GeometryBase, IFacets
         return true;
     }
     internal override IEnumerable<Point3d> BoxPoints() => Vertices.Select(v => (Point3d)v);
-    internal override IEnumerable<double> Data() => BoxPoints().SelectMany(G.D).Concat(Faces.SelectMany(f => new double[] { f.A, f.B, f.C, f.D }));
+    internal override IEnumerable<double> Data() => BoxPoints().SelectMany(GeometryMath.D).Concat(Faces.SelectMany(f => new double[] { f.A, f.B, f.C, f.D }));
 
     // One mesh for the whole Brep: each face gets its own vertices and its plane's normal; a convex quad stays a quad.
     public static Mesh[]? CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
@@ -107,11 +107,11 @@ public class Mesh : GeometryBase, IFacets
         var m = new Mesh();
         foreach (var q in brep.Loops())
         {
-            var nd = G.Newell(q).Unit; var n = new Vector3f((float)nd.X, (float)nd.Y, (float)nd.Z); int b = m.Vertices.Count;
+            var nd = GeometryMath.Newell(q).Unit; var n = new Vector3f((float)nd.X, (float)nd.Y, (float)nd.Z); int b = m.Vertices.Count;
             foreach (var p in q) { m.Vertices.Add(p); m.Normals.Add(n); }
             bool convex = Enumerable.Range(0, q.Length).All(i => Vector3d.CrossProduct(q[i] - q[(i + q.Length - 1) % q.Length], q[(i + 1) % q.Length] - q[i]) * nd > 0);
             if (q.Length == 4 && convex) { m.Faces.AddFace(b, b + 1, b + 2, b + 3); continue; }
-            var t = G.Tris(q);
+            var t = GeometryMath.Tris(q);
             for (int i = 0; i + 2 < t.Count; i += 3) m.Faces.AddFace(b + t[i], b + t[i + 1], b + t[i + 2]);
         }
         return new[] { m };
@@ -120,7 +120,7 @@ public class Mesh : GeometryBase, IFacets
     public static Mesh? CreateFromSubD(SubD subd, int displayDensity)
     {
         if (subd == null) return null;
-        var m = subd.M.DuplicateMesh(); m.Normals.ComputeNormals(); return m;
+        var m = subd.Mesh.DuplicateMesh(); m.Normals.ComputeNormals(); return m;
     }
 }
 
@@ -137,7 +137,7 @@ public class VolumeMassProperties
 {
     public double Volume { get; }
     VolumeMassProperties(double volume) { Volume = volume; }
-    static VolumeMassProperties? Of(IFacets f) => f == null ? null : new(Math.Abs(G.Signed(f.Tris())));
+    static VolumeMassProperties? Of(IFacets f) => f == null ? null : new(Math.Abs(GeometryMath.Signed(f.Tris())));
     public static VolumeMassProperties? Compute(Brep brep) => Of(brep);
     public static VolumeMassProperties? Compute(Mesh mesh) => Of(mesh);
 }

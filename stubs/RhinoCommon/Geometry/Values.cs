@@ -6,14 +6,14 @@ namespace Rhino.Geometry;
 
 public struct Point3d
 {
-    internal const double U = -1.23432101234321e+308;
+    internal const double UnsetValue = -1.23432101234321e+308;
     public double X, Y, Z;
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public Point3d(Point3f p) : this(p.X, p.Y, p.Z) { }
     public static Point3d Origin => new(0, 0, 0);
-    public static Point3d Unset => new(U, U, U);
+    public static Point3d Unset => new(UnsetValue, UnsetValue, UnsetValue);
     public bool IsValid => Ok(X) && Ok(Y) && Ok(Z);
-    internal static bool Ok(double d) => d != U && double.IsFinite(d);
+    internal static bool Ok(double d) => d != UnsetValue && double.IsFinite(d);
     public double DistanceTo(Point3d p) => (this - p).Length;
     public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -37,7 +37,7 @@ public struct Vector3d
     public static Vector3d YAxis => new(0, 1, 0);
     public static Vector3d ZAxis => new(0, 0, 1);
     public static Vector3d Zero => new(0, 0, 0);
-    public static Vector3d Unset => new(Point3d.U, Point3d.U, Point3d.U);
+    public static Vector3d Unset => new(Point3d.UnsetValue, Point3d.UnsetValue, Point3d.UnsetValue);
     public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
     public bool IsValid => Point3d.Ok(X) && Point3d.Ok(Y) && Point3d.Ok(Z);
     public bool IsZero => X == 0 && Y == 0 && Z == 0;

@@ -83,7 +83,7 @@ namespace Rhino.Render
             if (depth == 0) Push();
         }
         // Writes the values to the linked document Material and raises its table's event.
-        void Push() { if (dirty && Linked) { dirty = false; Sync(); Doc!.Materials.P.Touch(Doc.Materials[MaterialIndex]!); } }
+        void Push() { if (dirty && Linked) { dirty = false; Sync(); Doc!.Materials.Part.Touch(Doc.Materials[MaterialIndex]!); } }
         internal void Restore(string n, Color4f d, double t, double s) { name = n; Diffuse = d; Transparency = t; Shine = s; Sync(); }
         // Keeps the document Material made for this one in step.
         internal void Sync() { if (Linked) Fill(Doc!.Materials[MaterialIndex]); }
@@ -110,7 +110,7 @@ namespace Rhino.Render
         {
             if (!list.Remove(material)) return false;
             doc.Changed();
-            if (doc.Materials.Get(material.MaterialIndex) is { } m) { m.IsDeleted = true; doc.Materials.P.Touch(m); }
+            if (doc.Materials.Get(material.MaterialIndex) is { } m) { m.IsDeleted = true; doc.Materials.Part.Touch(m); }
             return true;
         }
 

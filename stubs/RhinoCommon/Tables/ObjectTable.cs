@@ -9,10 +9,10 @@ namespace Rhino.DocObjects.Tables
 {
     public sealed class ObjectTable : IUndoState, IUndoDelta
     {
-        readonly RhinoDoc D;
+        readonly RhinoDoc Doc;
         internal readonly List<RhinoObject> All = new();
         readonly Dictionary<Guid, RhinoObject> _ids = new();
-        internal ObjectTable(RhinoDoc doc) { D = doc; doc.UndoParts.Add(this); }
+        internal ObjectTable(RhinoDoc doc) { Doc = doc; doc.UndoParts.Add(this); }
 
         // Deleted objects are found too, as Rhino keeps them for undo.
         public RhinoObject? FindId(Guid id) => _ids.TryGetValue(id, out var o) ? o : null;
@@ -21,14 +21,14 @@ namespace Rhino.DocObjects.Tables
         internal Guid Add(GeometryBase g, ObjectAttributes? attributes, bool idef = false)
         {
             var o = RhinoObject.Of(g);
-            var a = attributes?.Duplicate() ?? D.CreateDefaultAttributes();
-            if (D.Layers.Get(a.LayerIndex) is not { IsDeleted: false }) a.LayerIndex = D.CurrentLayer;
+            var a = attributes?.Duplicate() ?? Doc.CreateDefaultAttributes();
+            if (Doc.Layers.Get(a.LayerIndex) is not { IsDeleted: false }) a.LayerIndex = Doc.CurrentLayer;
             a.Idef = idef;
-            (o.Id, o.D, o.G, o.A) = (Guid.NewGuid(), D, g, a);
+            (o.Id, o.Doc, o.G, o.A) = (Guid.NewGuid(), Doc, g, a);
             All.Add(o);
             _ids[o.Id] = o;
-            D.Changed();
-            D.OnObject(0, o);
+            Doc.Changed();
+            Doc.OnObject(0, o);
             return o.Id;
         }
 
@@ -47,39 +47,39 @@ namespace Rhino.DocObjects.Tables
         public Guid AddMesh(Mesh mesh, ObjectAttributes? attributes = null) => AddValid(mesh?.Duplicate(), attributes);
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes? attributes = null) =>
-            D.InstanceDefinitions.Get(instanceDefinitionIndex) is { IsDeleted: false } def
+            Doc.InstanceDefinitions.Get(instanceDefinitionIndex) is { IsDeleted: false } def
                 ? Add(new InstanceReferenceGeometry(def.Id, instanceXform), attributes) : Guid.Empty;
 
         internal bool Remove(RhinoObject o)
         {
             if (o.IsDeleted) return false;
-            (o.IsDeleted, o.Sel) = (true, false);
-            D.Changed();
-            D.OnObject(1, o);
+            (o.IsDeleted, o.Selected) = (true, false);
+            Doc.Changed();
+            Doc.OnObject(1, o);
             return true;
         }
 
         internal void Replace(RhinoObject o, GeometryBase g)
         {
             o.G = g;
-            D.Changed();
-            D.OnObject(3, o);
+            Doc.Changed();
+            Doc.OnObject(3, o);
         }
 
         internal void SetAttributes(RhinoObject o, ObjectAttributes a)
         {
             (a.Idef, o.A) = (o.A.Idef, a);
-            if (a.Mode != ObjectMode.Normal) o.Sel = false;
-            D.Changed();
-            D.OnObject(4, o);
+            if (a.Mode != ObjectMode.Normal) o.Selected = false;
+            Doc.Changed();
+            Doc.OnObject(4, o);
         }
 
         internal bool SetMesh(RhinoObject o, MeshingParameters? mp)
         {
             if (o.IsDeleted || o.G is not (Brep or Extrusion or Surface or SubD)) return false;
-            o.Mp = mp;
-            D.Changed();
-            D.OnObject(4, o);
+            o.MeshParameters = mp;
+            Doc.Changed();
+            Doc.OnObject(4, o);
             return true;
         }
 
@@ -100,7 +100,7 @@ namespace Rhino.DocObjects.Tables
 
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
         {
-            if (Live(objectId) is not { } o || newAttributes == null || D.Layers.Get(newAttributes.LayerIndex) is not { IsDeleted: false }) return false;
+            if (Live(objectId) is not { } o || newAttributes == null || Doc.Layers.Get(newAttributes.LayerIndex) is not { IsDeleted: false }) return false;
             SetAttributes(o, newAttributes.Duplicate());
             return true;
         }
@@ -130,22 +130,22 @@ namespace Rhino.DocObjects.Tables
             {
                 if (Live(id) is not { } o || (select && o.A.Mode != ObjectMode.Normal)) continue;
                 count++;
-                if (o.Sel != select) { o.Sel = select; changed.Add(o); }
+                if (o.Selected != select) { o.Selected = select; changed.Add(o); }
             }
-            if (changed.Count > 0) D.OnSelect(select);
+            if (changed.Count > 0) Doc.OnSelect(select);
             return count;
         }
 
         public int UnselectAll()
         {
-            var selected = All.Where(o => o.Sel).ToList();
-            foreach (var o in selected) o.Sel = false;
-            if (selected.Count > 0) D.OnDeselectAll();
+            var selected = All.Where(o => o.Selected).ToList();
+            foreach (var o in selected) o.Selected = false;
+            if (selected.Count > 0) Doc.OnDeselectAll();
             return selected.Count;
         }
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
-            All.Where(o => o.Sel && !o.IsDeleted && (includeLights || o is not LightObject)).ToList();
+            All.Where(o => o.Selected && !o.IsDeleted && (includeLights || o is not LightObject)).ToList();
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => All.Where(o =>
             (!o.IsDeleted || settings.DeletedObjects) && (o.A.Idef ? settings.IdefObjects : settings.ActiveObjects)
@@ -159,14 +159,14 @@ namespace Rhino.DocObjects.Tables
             {
                 var box = BoundingBox.Unset;
                 foreach (var o in All)
-                    if (!o.IsDeleted && !o.A.Idef && !o.IsHidden && o is not LightObject && D.Layers.Get(o.A.LayerIndex) is { IsVisible: true }
+                    if (!o.IsDeleted && !o.A.Idef && !o.IsHidden && o is not LightObject && Doc.Layers.Get(o.A.LayerIndex) is { IsVisible: true }
                         && o.Box() is { IsValid: true } b)
                         box.Union(b);
                 return box;
             }
         }
 
-        object IUndoState.SaveState() => All.Select(o => (Snap)(o, o.G, o.A, o.IsDeleted, o.Mp)).ToArray();
+        object IUndoState.SaveState() => All.Select(o => (Snap)(o, o.G, o.A, o.IsDeleted, o.MeshParameters)).ToArray();
 
         void IUndoState.RestoreState(object state) => ((IUndoDelta)this).Revert(state, ((IUndoState)this).SaveState());
 
@@ -186,12 +186,12 @@ namespace Rhino.DocObjects.Tables
         {
             if (o.IsDeleted != s.deleted)
             {
-                (o.G, o.A, o.Mp, o.IsDeleted, o.Sel) = (s.g, s.a, s.mp, s.deleted, false);
-                D.OnObject(s.deleted ? 1 : 2, o);
+                (o.G, o.A, o.MeshParameters, o.IsDeleted, o.Selected) = (s.g, s.a, s.mp, s.deleted, false);
+                Doc.OnObject(s.deleted ? 1 : 2, o);
                 return;
             }
-            if ((object)o.G != s.g) { o.G = s.g; D.OnObject(3, o); }
-            if ((object)o.A != s.a || (object?)o.Mp != s.mp) { (o.A, o.Mp) = (s.a, s.mp); D.OnObject(4, o); }
+            if ((object)o.G != s.g) { o.G = s.g; Doc.OnObject(3, o); }
+            if ((object)o.A != s.a || (object?)o.MeshParameters != s.mp) { (o.A, o.MeshParameters) = (s.a, s.mp); Doc.OnObject(4, o); }
         }
     }
 }

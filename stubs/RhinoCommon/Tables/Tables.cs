@@ -22,7 +22,7 @@ namespace Rhino.DocObjects.Tables
     // table's event. A list of components is taken back item by item: those the record made become deleted.
     internal sealed class Part<T> : IUndoState, IUndoDelta
     {
-        internal List<T> L = new();
+        internal List<T> Items = new();
         long _version;
         readonly RhinoDoc _doc;
         readonly Action? _raise;
@@ -37,17 +37,17 @@ namespace Rhino.DocObjects.Tables
         internal void Touch(params ModelComponent[] changed)
         {
             _version = RhinoDoc.Stamp();
-            foreach (var c in changed) c.V = _version;
+            foreach (var c in changed) c.Version = _version;
             _doc.Changed();
             _raise?.Invoke();
         }
 
-        public object SaveState() => (_version, L.Select(_copy).ToList());
+        public object SaveState() => (_version, Items.Select(_copy).ToList());
 
         public void RestoreState(object state)
         {
             var (version, list) = ((long, List<T>))state;
-            L = list.Select(_copy).ToList();
+            Items = list.Select(_copy).ToList();
             if (version != _version) { _version = version; _raise?.Invoke(); }
         }
 
@@ -57,12 +57,12 @@ namespace Rhino.DocObjects.Tables
             var (ov, ol) = ((long, List<T>))other;
             if (tv == ov) return;
             if (!typeof(ModelComponent).IsAssignableFrom(typeof(T))) { RestoreState(target); return; }
-            for (int i = 0; i < L.Count && i < Math.Max(tl.Count, ol.Count); i++)
+            for (int i = 0; i < Items.Count && i < Math.Max(tl.Count, ol.Count); i++)
             {
                 var t = i < tl.Count ? (ModelComponent)(object)tl[i]! : null;
                 var o = i < ol.Count ? (ModelComponent)(object)ol[i]! : null;
-                if (t == null) { L[i] = _copy(L[i]); ((ModelComponent)(object)L[i]!).IsDeleted = true; }
-                else if (o == null || t.V != o.V) L[i] = _copy(tl[i]);
+                if (t == null) { Items[i] = _copy(Items[i]); ((ModelComponent)(object)Items[i]!).IsDeleted = true; }
+                else if (o == null || t.Version != o.Version) Items[i] = _copy(tl[i]);
             }
             _version = RhinoDoc.Stamp();
             _raise?.Invoke();
@@ -72,18 +72,18 @@ namespace Rhino.DocObjects.Tables
     public abstract class DocTable<T> : IEnumerable<T> where T : class
     {
         internal readonly RhinoDoc Doc;
-        internal readonly Part<T> P;
+        internal readonly Part<T> Part;
         internal DocTable(RhinoDoc doc, TableEventArgs? e, Func<T, T> copy)
         {
             Doc = doc;
             if (e != null) e.Document = doc;
-            P = new Part<T>(doc, e == null ? null : () => doc.OnTable(e), copy);
+            Part = new Part<T>(doc, e == null ? null : () => doc.OnTable(e), copy);
         }
-        public int Count => P.L.Count;
-        internal T? Get(int index) => index >= 0 && index < P.L.Count ? P.L[index] : null;
+        public int Count => Part.Items.Count;
+        internal T? Get(int index) => index >= 0 && index < Part.Items.Count ? Part.Items[index] : null;
         internal virtual T? Out(T? item) => item;
         public T? this[int index] => Out(Get(index));
-        public IEnumerator<T> GetEnumerator() => P.L.Select(x => Out(x)!).ToList().GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => Part.Items.Select(x => Out(x)!).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         internal static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     }
@@ -91,12 +91,12 @@ namespace Rhino.DocObjects.Tables
     public sealed class LayerTable : DocTable<Layer>
     {
         internal LayerTable(RhinoDoc doc) : base(doc, new LayerTableEventArgs(), l => l.Dup<Layer>()) =>
-            P.L.Add(new Layer { Name = "Default", Id = Guid.NewGuid(), Index = 0, T = this });
+            Part.Items.Add(new Layer { Name = "Default", Id = Guid.NewGuid(), Index = 0, Table = this });
 
         internal override Layer? Out(Layer? l) => l?.Dup<Layer>();
         public int CurrentLayerIndex => Doc.CurrentLayer;
-        public Layer? FindId(Guid layerId) => Out(P.L.FirstOrDefault(l => l.Id == layerId));
-        Layer? Parent(Layer l) => P.L.FirstOrDefault(p => p.Id == l.ParentLayerId && !p.IsDeleted);
+        public Layer? FindId(Guid layerId) => Out(Part.Items.FirstOrDefault(l => l.Id == layerId));
+        Layer? Parent(Layer l) => Part.Items.FirstOrDefault(p => p.Id == l.ParentLayerId && !p.IsDeleted);
         internal string PathOf(Layer l) => Parent(l) is { } p ? PathOf(p) + "::" + l.Name : l.Name ?? "";
 
         // A name is unique among its siblings; the parent is a live layer not under this one.
@@ -105,21 +105,21 @@ namespace Rhino.DocObjects.Tables
             if (string.IsNullOrWhiteSpace(l.Name) || l.Name.Contains("::")) return false;
             for (var up = l.ParentLayerId; up != Guid.Empty;)
             {
-                var p = P.L.FirstOrDefault(x => x.Id == up && !x.IsDeleted);
+                var p = Part.Items.FirstOrDefault(x => x.Id == up && !x.IsDeleted);
                 if (p == null || p.Id == l.Id) return false;
                 up = p.ParentLayerId;
             }
-            return !P.L.Any(x => !x.IsDeleted && x.Id != l.Id && x.ParentLayerId == l.ParentLayerId && Same(x.Name, l.Name));
+            return !Part.Items.Any(x => !x.IsDeleted && x.Id != l.Id && x.ParentLayerId == l.ParentLayerId && Same(x.Name, l.Name));
         }
 
         public int Add(Layer layer)
         {
             var l = layer.Dup<Layer>();
-            if (l.Id == Guid.Empty || P.L.Any(x => x.Id == l.Id)) l.Id = Guid.NewGuid();
-            (l.IsDeleted, l.Index, l.Sort, l.T) = (false, P.L.Count, P.L.Count, this);
+            if (l.Id == Guid.Empty || Part.Items.Any(x => x.Id == l.Id)) l.Id = Guid.NewGuid();
+            (l.IsDeleted, l.Index, l.Sort, l.Table) = (false, Part.Items.Count, Part.Items.Count, this);
             if (!Fits(l)) return -1;
-            P.L.Add(l);
-            P.Touch();
+            Part.Items.Add(l);
+            Part.Touch();
             return l.Index;
         }
 
@@ -129,9 +129,9 @@ namespace Rhino.DocObjects.Tables
             var old = Get(l.Index);
             if (old == null || old.IsDeleted || old.Id != l.Id || !Fits(l) || (l.Index == Doc.CurrentLayer && (!l.IsVisible || l.IsLocked))) return false;
             var c = l.Dup<Layer>();
-            (c.T, c.Sort) = (this, old.Sort);
-            P.L[l.Index] = c;
-            P.Touch(c);
+            (c.Table, c.Sort) = (this, old.Sort);
+            Part.Items[l.Index] = c;
+            Part.Touch(c);
             return true;
         }
 
@@ -141,11 +141,11 @@ namespace Rhino.DocObjects.Tables
             var l = Get(layerIndex);
             if (l == null || l.IsDeleted) return false;
             var all = new List<Layer>();
-            void Walk(Layer x) { all.Add(x); foreach (var c in P.L.Where(c => !c.IsDeleted && c.ParentLayerId == x.Id)) Walk(c); }
+            void Walk(Layer x) { all.Add(x); foreach (var c in Part.Items.Where(c => !c.IsDeleted && c.ParentLayerId == x.Id)) Walk(c); }
             Walk(l);
             if (all.Any(x => x.Index == Doc.CurrentLayer || Doc.Objects.All.Any(o => !o.IsDeleted && o.A.LayerIndex == x.Index))) return false;
             foreach (var x in all) x.IsDeleted = true;
-            P.Touch(all.ToArray());
+            Part.Touch(all.ToArray());
             return true;
         }
 
@@ -175,7 +175,7 @@ namespace Rhino.DocObjects.Tables
                         Doc.Objects.Add(o.G.Duplicate(), a);
                     }
                 if (duplicateSublayers)
-                    foreach (var s in P.L.Where(s => !s.IsDeleted && s.ParentLayerId == x.Id).ToList()) Copy(s, P.L[i].Id, false);
+                    foreach (var s in Part.Items.Where(s => !s.IsDeleted && s.ParentLayerId == x.Id).ToList()) Copy(s, Part.Items[i].Id, false);
             }
         }
 
@@ -185,7 +185,7 @@ namespace Rhino.DocObjects.Tables
             var order = new List<int>();
             void Walk(Guid parent)
             {
-                foreach (var l in P.L.Where(l => !l.IsDeleted && l.ParentLayerId == parent).OrderBy(l => l.Sort)) { order.Add(l.Index); Walk(l.Id); }
+                foreach (var l in Part.Items.Where(l => !l.IsDeleted && l.ParentLayerId == parent).OrderBy(l => l.Sort)) { order.Add(l.Index); Walk(l.Id); }
             }
             Walk(Guid.Empty);
             return order.ToArray();
@@ -195,9 +195,9 @@ namespace Rhino.DocObjects.Tables
         {
             var list = sortedIndices.ToList();
             if (list.Any(i => Get(i) == null)) return false;
-            foreach (var l in P.L) l.Sort = list.Count + l.Index;
-            for (int n = 0; n < list.Count; n++) P.L[list[n]].Sort = n;
-            P.Touch(P.L.ToArray());
+            foreach (var l in Part.Items) l.Sort = list.Count + l.Index;
+            for (int n = 0; n < list.Count; n++) Part.Items[list[n]].Sort = n;
+            Part.Touch(Part.Items.ToArray());
             return true;
         }
 
@@ -206,7 +206,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (Get(layerIndex) is not { IsDeleted: false } l) return false;
             (l.IsVisible, l.IsLocked, Doc.CurrentLayer) = (true, false, layerIndex);
-            P.Touch(l);
+            Part.Touch(l);
             return true;
         }
     }
@@ -220,18 +220,18 @@ namespace Rhino.DocObjects.Tables
         };
 
         internal LinetypeTable(RhinoDoc doc) : base(doc, new LinetypeTableEventArgs(), l => l.Dup<Linetype>()) =>
-            P.L.Add(new Linetype { Name = "Continuous", Id = Guid.NewGuid(), Index = 0 });
+            Part.Items.Add(new Linetype { Name = "Continuous", Id = Guid.NewGuid(), Index = 0 });
 
         public int CurrentLinetypeIndex => Doc.CurrentLinetype;
-        public int Find(string name) => P.L.FindIndex(l => !l.IsDeleted && Same(l.Name, name));
+        public int Find(string name) => Part.Items.FindIndex(l => !l.IsDeleted && Same(l.Name, name));
 
         public int Add(Linetype linetype)
         {
             if (linetype == null || string.IsNullOrWhiteSpace(linetype.Name) || Find(linetype.Name) >= 0) return -1;
             var l = linetype.Dup<Linetype>();
-            (l.Id, l.Index, l.IsDeleted) = (Guid.NewGuid(), P.L.Count, false);
-            P.L.Add(l);
-            P.Touch();
+            (l.Id, l.Index, l.IsDeleted) = (Guid.NewGuid(), Part.Items.Count, false);
+            Part.Items.Add(l);
+            Part.Touch();
             return l.Index;
         }
 
@@ -239,11 +239,11 @@ namespace Rhino.DocObjects.Tables
         public bool Delete(int index, bool quiet)
         {
             if (Get(index) is not { IsDeleted: false } l || index == 0 || index == Doc.CurrentLinetype
-                || Doc.Layers.P.L.Any(x => !x.IsDeleted && x.LinetypeIndex == index)
+                || Doc.Layers.Part.Items.Any(x => !x.IsDeleted && x.LinetypeIndex == index)
                 || Doc.Objects.All.Any(o => !o.IsDeleted && o.A.LinetypeSource == ObjectLinetypeSource.LinetypeFromObject && o.A.LinetypeIndex == index))
                 return false;
             l.IsDeleted = true;
-            P.Touch(l);
+            Part.Touch(l);
             return true;
         }
 
@@ -251,7 +251,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (Get(index) is not { IsDeleted: false }) return false;
             Doc.CurrentLinetype = index;
-            P.Touch();
+            Part.Touch();
             return true;
         }
 
@@ -261,10 +261,10 @@ namespace Rhino.DocObjects.Tables
             foreach (var (name, pattern) in missing)
             {
                 var l = Linetype.CreateFromPatternString(pattern, false)!;
-                (l.Name, l.Id, l.Index) = (name, Guid.NewGuid(), P.L.Count);
-                P.L.Add(l);
+                (l.Name, l.Id, l.Index) = (name, Guid.NewGuid(), Part.Items.Count);
+                Part.Items.Add(l);
             }
-            if (missing.Count > 0) P.Touch();
+            if (missing.Count > 0) Part.Touch();
         }
     }
 
@@ -275,9 +275,9 @@ namespace Rhino.DocObjects.Tables
         public int Add(Material material)
         {
             var m = (material ?? new Material()).Dup<Material>();
-            (m.Id, m.Index, m.IsDeleted) = (Guid.NewGuid(), P.L.Count, false);
-            P.L.Add(m);
-            P.Touch();
+            (m.Id, m.Index, m.IsDeleted) = (Guid.NewGuid(), Part.Items.Count, false);
+            Part.Items.Add(m);
+            Part.Touch();
             return m.Index;
         }
     }
@@ -292,10 +292,10 @@ namespace Rhino.DocObjects.Tables
         public int Add(string? groupName, IEnumerable<Guid> objectIds)
         {
             var objects = objectIds.Select(Doc.Objects.Live).ToList();
-            if (objects.Any(o => o == null) || (groupName != null && P.L.Any(g => !g.IsDeleted && Same(g.Name, groupName)))) return -1;
-            var group = new Group { Name = groupName, Id = Guid.NewGuid(), Index = P.L.Count };
-            P.L.Add(group);
-            P.Touch();
+            if (objects.Any(o => o == null) || (groupName != null && Part.Items.Any(g => !g.IsDeleted && Same(g.Name, groupName)))) return -1;
+            var group = new Group { Name = groupName, Id = Guid.NewGuid(), Index = Part.Items.Count };
+            Part.Items.Add(group);
+            Part.Touch();
             foreach (var o in objects)
             {
                 var a = o!.A.Duplicate();
@@ -311,7 +311,7 @@ namespace Rhino.DocObjects.Tables
         internal InstanceDefinitionTable(RhinoDoc doc) : base(doc, new InstanceDefinitionTableEventArgs(), d => d.Dup<InstanceDefinition>()) { }
 
         bool Taken(string name, int except) =>
-            string.IsNullOrWhiteSpace(name) || P.L.Any(x => !x.IsDeleted && x.Index != except && Same(x.Name, name));
+            string.IsNullOrWhiteSpace(name) || Part.Items.Any(x => !x.IsDeleted && x.Index != except && Same(x.Name, name));
 
         // The geometry is stored with the base point at the definition's origin.
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes>? attributes = null)
@@ -325,20 +325,20 @@ namespace Rhino.DocObjects.Tables
                 c.Transform(shift);
                 return Doc.Objects.Add(c, i < attrs.Count ? attrs[i] : null, true);
             }).ToArray();
-            var def = new InstanceDefinition { Name = name, Description = description ?? "", Id = Guid.NewGuid(), Index = P.L.Count, D = Doc, Objs = ids };
-            P.L.Add(def);
-            P.Touch();
+            var def = new InstanceDefinition { Name = name, Description = description ?? "", Id = Guid.NewGuid(), Index = Part.Items.Count, Doc = Doc, ObjectIds = ids };
+            Part.Items.Add(def);
+            Part.Touch();
             return def.Index;
         }
 
         public InstanceDefinition? Find(Guid instanceId, bool ignoreDeletedInstanceDefinitions) =>
-            P.L.FirstOrDefault(x => x.Id == instanceId && !(ignoreDeletedInstanceDefinitions && x.IsDeleted));
+            Part.Items.FirstOrDefault(x => x.Id == instanceId && !(ignoreDeletedInstanceDefinitions && x.IsDeleted));
 
         public bool Modify(int idefIndex, string newName, string newDescription, bool quiet)
         {
             if (Get(idefIndex) is not { IsDeleted: false } x || Taken(newName, idefIndex)) return false;
             (x.Name, x.Description) = (newName, newDescription ?? "");
-            P.Touch(x);
+            Part.Touch(x);
             return true;
         }
 
@@ -350,7 +350,7 @@ namespace Rhino.DocObjects.Tables
             if (refs.Any(r => r.A.Idef) || (refs.Length > 0 && !deleteReferences)) return false;
             foreach (var o in refs.Concat(x.GetObjects())) Doc.Objects.Remove(o);
             x.IsDeleted = true;
-            P.Touch(x);
+            Part.Touch(x);
             return true;
         }
     }
@@ -362,17 +362,17 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(string name, Plane plane)
         {
-            if (string.IsNullOrWhiteSpace(name) || P.L.Any(c => Same(c.Name, name))) return -1;
-            P.L.Add(new ConstructionPlane { Name = name, Plane = plane });
-            P.Touch();
-            return P.L.Count - 1;
+            if (string.IsNullOrWhiteSpace(name) || Part.Items.Any(c => Same(c.Name, name))) return -1;
+            Part.Items.Add(new ConstructionPlane { Name = name, Plane = plane });
+            Part.Touch();
+            return Part.Items.Count - 1;
         }
 
         public bool Delete(int index)
         {
             if (Get(index) == null) return false;
-            P.L.RemoveAt(index);
-            P.Touch();
+            Part.Items.RemoveAt(index);
+            Part.Touch();
             return true;
         }
     }
@@ -381,16 +381,16 @@ namespace Rhino.DocObjects.Tables
     public sealed class NamedPositionTable
     {
         internal sealed record Pos(Guid Id, string Name, Dictionary<Guid, GeometryBase> G);
-        readonly RhinoDoc D;
-        readonly Part<Pos> P;
-        internal NamedPositionTable(RhinoDoc doc) { D = doc; P = new Part<Pos>(doc, null, null); }
+        readonly RhinoDoc Doc;
+        readonly Part<Pos> Part;
+        internal NamedPositionTable(RhinoDoc doc) { Doc = doc; Part = new Part<Pos>(doc, null, null); }
 
-        Pos? At(Guid id) => P.L.FirstOrDefault(p => p.Id == id);
-        bool Free(string name) => !string.IsNullOrWhiteSpace(name) && !P.L.Any(p => DocTable<Layer>.Same(p.Name, name));
+        Pos? At(Guid id) => Part.Items.FirstOrDefault(p => p.Id == id);
+        bool Free(string name) => !string.IsNullOrWhiteSpace(name) && !Part.Items.Any(p => DocTable<Layer>.Same(p.Name, name));
         Dictionary<Guid, GeometryBase> Take(IEnumerable<Guid> ids) =>
-            ids.Distinct().Select(D.Objects.Live).Where(o => o != null).ToDictionary(o => o!.Id, o => o!.G.Duplicate());
+            ids.Distinct().Select(Doc.Objects.Live).Where(o => o != null).ToDictionary(o => o!.Id, o => o!.G.Duplicate());
 
-        public Guid[] Ids => P.L.Select(p => p.Id).ToArray();
+        public Guid[] Ids => Part.Items.Select(p => p.Id).ToArray();
         public string? Name(Guid id) => At(id)?.Name;
         public Guid[]? ObjectIds(Guid id) => At(id)?.G.Keys.ToArray();
 
@@ -399,8 +399,8 @@ namespace Rhino.DocObjects.Tables
             var g = Take(objectIds);
             if (!Free(name) || g.Count == 0) return Guid.Empty;
             var p = new Pos(Guid.NewGuid(), name, g);
-            P.L.Add(p);
-            P.Touch();
+            Part.Items.Add(p);
+            Part.Touch();
             return p.Id;
         }
 
@@ -408,7 +408,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (At(id) is not { } p) return false;
             foreach (var (objectId, g) in p.G)
-                if (D.Objects.Live(objectId) is { IsLocked: false } o && o.G.DataCRC(0) != g.DataCRC(0)) D.Objects.Replace(o, g.Duplicate());
+                if (Doc.Objects.Live(objectId) is { IsLocked: false } o && o.G.DataCRC(0) != g.DataCRC(0)) Doc.Objects.Replace(o, g.Duplicate());
             return true;
         }
 
@@ -418,10 +418,10 @@ namespace Rhino.DocObjects.Tables
 
         bool Change(Guid id, Func<Pos, Pos>? change)
         {
-            var i = P.L.FindIndex(p => p.Id == id);
+            var i = Part.Items.FindIndex(p => p.Id == id);
             if (i < 0) return false;
-            if (change == null) P.L.RemoveAt(i); else P.L[i] = change(P.L[i]);
-            P.Touch();
+            if (change == null) Part.Items.RemoveAt(i); else Part.Items[i] = change(Part.Items[i]);
+            Part.Touch();
             return true;
         }
     }
@@ -429,20 +429,20 @@ namespace Rhino.DocObjects.Tables
     // Save remembers each layer's visibility, lock and colour; Restore applies them.
     public sealed class NamedLayerStateTable
     {
-        readonly RhinoDoc D;
-        readonly Part<(string Name, Dictionary<Guid, (bool, bool, Color)> Layers)> P;
-        internal NamedLayerStateTable(RhinoDoc doc) { D = doc; P = new(doc, null, null); }
+        readonly RhinoDoc Doc;
+        readonly Part<(string Name, Dictionary<Guid, (bool, bool, Color)> Layers)> Part;
+        internal NamedLayerStateTable(RhinoDoc doc) { Doc = doc; Part = new(doc, null, null); }
 
-        int At(string name) => P.L.FindIndex(s => DocTable<Layer>.Same(s.Name, name));
-        public string[] Names => P.L.Select(s => s.Name).ToArray();
+        int At(string name) => Part.Items.FindIndex(s => DocTable<Layer>.Same(s.Name, name));
+        public string[] Names => Part.Items.Select(s => s.Name).ToArray();
 
         public int Save(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return -1;
-            var state = (name, D.Layers.P.L.Where(l => !l.IsDeleted).ToDictionary(l => l.Id, l => (l.IsVisible, l.IsLocked, l.Color)));
+            var state = (name, Doc.Layers.Part.Items.Where(l => !l.IsDeleted).ToDictionary(l => l.Id, l => (l.IsVisible, l.IsLocked, l.Color)));
             var i = At(name);
-            if (i < 0) { i = P.L.Count; P.L.Add(state); } else P.L[i] = state;
-            P.Touch();
+            if (i < 0) { i = Part.Items.Count; Part.Items.Add(state); } else Part.Items[i] = state;
+            Part.Touch();
             return i;
         }
 
@@ -450,9 +450,9 @@ namespace Rhino.DocObjects.Tables
         {
             var i = At(name);
             if (i < 0) return false;
-            foreach (var (id, (visible, locked, color)) in P.L[i].Layers)
+            foreach (var (id, (visible, locked, color)) in Part.Items[i].Layers)
             {
-                if (D.Layers.FindId(id) is not { IsDeleted: false } l) continue;
+                if (Doc.Layers.FindId(id) is not { IsDeleted: false } l) continue;
                 if (properties.HasFlag(RestoreLayerProperties.Visible)) l.IsVisible = visible;
                 if (properties.HasFlag(RestoreLayerProperties.Locked)) l.IsLocked = locked;
                 if (properties.HasFlag(RestoreLayerProperties.Color)) l.Color = color;
@@ -465,8 +465,8 @@ namespace Rhino.DocObjects.Tables
         {
             var i = At(name);
             if (i < 0) return false;
-            P.L.RemoveAt(i);
-            P.Touch();
+            Part.Items.RemoveAt(i);
+            Part.Touch();
             return true;
         }
 
@@ -475,21 +475,21 @@ namespace Rhino.DocObjects.Tables
             var i = At(oldName);
             var j = At(newName);
             if (i < 0 || string.IsNullOrWhiteSpace(newName) || (j >= 0 && j != i)) return false;
-            P.L[i] = (newName, P.L[i].Layers);
-            P.Touch();
+            Part.Items[i] = (newName, Part.Items[i].Layers);
+            Part.Touch();
             return true;
         }
     }
 
     public sealed class StringTable
     {
-        readonly Part<KeyValuePair<string, string>> P;
-        internal StringTable(RhinoDoc doc) => P = new(doc, null, null);
+        readonly Part<KeyValuePair<string, string>> Part;
+        internal StringTable(RhinoDoc doc) => Part = new(doc, null, null);
 
-        int At(string key) => P.L.FindIndex(p => p.Key == key);
-        public int Count => P.L.Count;
-        public string? GetKey(int i) => i >= 0 && i < Count ? P.L[i].Key : null;
-        public string? GetValue(int i) => i >= 0 && i < Count ? P.L[i].Value : null;
+        int At(string key) => Part.Items.FindIndex(p => p.Key == key);
+        public int Count => Part.Items.Count;
+        public string? GetKey(int i) => i >= 0 && i < Count ? Part.Items[i].Key : null;
+        public string? GetValue(int i) => i >= 0 && i < Count ? Part.Items[i].Value : null;
 
         // Hands back the value the key had.
         public string? SetString(string key, string value)
@@ -498,8 +498,8 @@ namespace Rhino.DocObjects.Tables
             var i = At(key);
             var old = GetValue(i);
             if (value == null) { Delete(key); return old; }
-            if (i < 0) P.L.Add(new(key, value)); else P.L[i] = new(key, value);
-            P.Touch();
+            if (i < 0) Part.Items.Add(new(key, value)); else Part.Items[i] = new(key, value);
+            Part.Touch();
             return old;
         }
 
@@ -507,31 +507,31 @@ namespace Rhino.DocObjects.Tables
         {
             var i = key == null ? -1 : At(key);
             if (i < 0) return;
-            P.L.RemoveAt(i);
-            P.Touch();
+            Part.Items.RemoveAt(i);
+            Part.Touch();
         }
     }
 
     // The lights are objects of the object table.
     public sealed class LightTable : IEnumerable<LightObject>
     {
-        readonly RhinoDoc D;
-        internal LightTable(RhinoDoc doc) { D = doc; Sun = new Sun(doc); }
+        readonly RhinoDoc Doc;
+        internal LightTable(RhinoDoc doc) { Doc = doc; Sun = new Sun(doc); }
         public Sun Sun { get; }
-        List<LightObject> All => D.Objects.All.OfType<LightObject>().ToList();
+        List<LightObject> All => Doc.Objects.All.OfType<LightObject>().ToList();
         public int Add(Light light) => Add(light, null);
 
         public int Add(Light light, ObjectAttributes? attributes)
         {
             if (light == null) return -1;
-            var id = D.Objects.Add(light.Duplicate(), attributes);
+            var id = Doc.Objects.Add(light.Duplicate(), attributes);
             return All.FindIndex(l => l.Id == id);
         }
 
         public bool Modify(Guid id, Light light)
         {
-            if (light == null || D.Objects.Live(id) is not LightObject o) return false;
-            D.Objects.Replace(o, light.Duplicate());
+            if (light == null || Doc.Objects.Live(id) is not LightObject o) return false;
+            Doc.Objects.Replace(o, light.Duplicate());
             return true;
         }
 
