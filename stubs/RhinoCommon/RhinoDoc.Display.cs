@@ -16,8 +16,8 @@ public partial class RhinoDoc
     // Hands out a copy; assigning it back stores it.
     public RenderSettings RenderSettings
     {
-        get => new(renderSettings.D);
-        set { renderSettings.D = new Dictionary<string, object>(value.SafeFrame.V.D); Changed(); }
+        get => new(renderSettings.Entries);
+        set { renderSettings.Entries = new Dictionary<string, object>(value.SafeFrame.Values.Entries); Changed(); }
     }
 
     partial void InitDisplay()

@@ -147,7 +147,7 @@ namespace Rhino
             var text = new StringBuilder("; a document of the plain stand-in of Rhino\nunits " + ModelUnitSystem + "\n");
             foreach (var l in Layers.Part.Items.Where(l => !l.IsDeleted)) text.Append($"layer {l.Id} {l.FullPath}\n");
             foreach (var o in Objects.All.Where(o => !o.IsDeleted))
-                text.Append($"object {o.Id} {o.ObjectType} layer {o.A.LayerIndex} name {o.A.Name}\n");
+                text.Append($"object {o.Id} {o.ObjectType} layer {o.StoredAttributes.LayerIndex} name {o.StoredAttributes.Name}\n");
             if (_notes.Length > 0) text.Append("notes ").Append(_notes.Replace("\n", "\\n")).Append('\n');
             try { File.WriteAllText(_path, text.ToString()); }
             catch (Exception) { return false; }

@@ -29,7 +29,7 @@ namespace Rhino.DocObjects
         public string FullPath => Table?.PathOf(this) ?? Name ?? "";
         public RenderMaterial? RenderMaterial
         {
-            get => ObjectAttributes.Rm(Table?.Doc, RenderMaterialIndex);
+            get => ObjectAttributes.RenderMaterialAt(Table?.Doc, RenderMaterialIndex);
             set => RenderMaterialIndex = value?.MaterialIndex ?? -1;
         }
         public SectionStyle? GetCustomSectionStyle() => null;
@@ -80,7 +80,7 @@ namespace Rhino.DocObjects
 
         // 0: the instances in the model; otherwise also those inside other block definitions.
         public InstanceObject[] GetReferences(int wheretoLook) => Doc.Objects.All.OfType<InstanceObject>()
-            .Where(o => !o.IsDeleted && (wheretoLook != 0 || !o.A.Idef) && o.R.ParentIdefId == Id).ToArray();
+            .Where(o => !o.IsDeleted && (wheretoLook != 0 || !o.StoredAttributes.Idef) && o.Reference.ParentIdefId == Id).ToArray();
     }
 
     public class Group : ModelComponent { }

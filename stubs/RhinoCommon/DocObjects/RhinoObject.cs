@@ -104,7 +104,7 @@ namespace Rhino.DocObjects
             set => MaterialIndex = value?.MaterialIndex ?? -1;
         }
 
-        internal static RenderMaterial? Rm(RhinoDoc? doc, int materialIndex) =>
+        internal static RenderMaterial? RenderMaterialAt(RhinoDoc? doc, int materialIndex) =>
             doc == null || materialIndex < 0 ? null : doc.RenderMaterials.FirstOrDefault(m => m.MaterialIndex == materialIndex);
 
         // The index in doc.Materials that the object's material comes from.
@@ -122,8 +122,8 @@ namespace Rhino.DocObjects
     public class RhinoObject : ModelComponent
     {
         internal RhinoDoc Doc = null!;
-        internal GeometryBase G = null!;
-        internal ObjectAttributes A = null!;
+        internal GeometryBase StoredGeometry = null!;
+        internal ObjectAttributes StoredAttributes = null!;
         internal MeshingParameters? MeshParameters;
         internal bool Selected;
 
@@ -132,13 +132,13 @@ namespace Rhino.DocObjects
             g is InstanceReferenceGeometry ? new InstanceObject() : g is Light ? new LightObject() : new RhinoObject();
 
         public RhinoDoc Document => Doc;
-        public GeometryBase Geometry => G;
-        public ObjectAttributes Attributes => A;
-        public new string Name => A.Name;
-        public bool IsHidden => A.Mode == ObjectMode.Hidden;
-        public bool IsLocked => A.Mode == ObjectMode.Locked;
+        public GeometryBase Geometry => StoredGeometry;
+        public ObjectAttributes Attributes => StoredAttributes;
+        public new string Name => StoredAttributes.Name;
+        public bool IsHidden => StoredAttributes.Mode == ObjectMode.Hidden;
+        public bool IsLocked => StoredAttributes.Mode == ObjectMode.Locked;
 
-        public ObjectType ObjectType => G switch
+        public ObjectType ObjectType => StoredGeometry switch
         {
             Point => ObjectType.Point,
             Curve => ObjectType.Curve,
@@ -156,7 +156,7 @@ namespace Rhino.DocObjects
 
         public string ShortDescription(bool plural)
         {
-            var noun = G switch
+            var noun = StoredGeometry switch
             {
                 Brep b => b.Faces.Count == 1 ? "surface" : b.IsSolid ? "closed polysurface" : "polysurface",
                 Curve c => c.IsClosed ? "closed curve" : "curve",
@@ -175,10 +175,10 @@ namespace Rhino.DocObjects
             static string P(Point3d p) => FormattableString.Invariant($"{p.X:0.######},{p.Y:0.######},{p.Z:0.######}");
             Line($"Object ID: {Id}");
             Line($"Object type: {ShortDescription(false)}");
-            Line($"Object name: {A.Name}");
-            Line($"Layer name: {Doc.Layers.Get(A.LayerIndex)?.FullPath}");
-            if (A.Mode != ObjectMode.Normal) Line($"State: {A.Mode}");
-            switch (G)
+            Line($"Object name: {StoredAttributes.Name}");
+            Line($"Layer name: {Doc.Layers.Get(StoredAttributes.LayerIndex)?.FullPath}");
+            if (StoredAttributes.Mode != ObjectMode.Normal) Line($"State: {StoredAttributes.Mode}");
+            switch (StoredGeometry)
             {
                 case Point p: Line($"Location: {P(p.Location)}"); break;
                 case Curve c: Line($"Length: {c.GetLength():0.######}"); Line($"Closed: {c.IsClosed}"); break;
@@ -192,16 +192,16 @@ namespace Rhino.DocObjects
             textLog.Print(s.ToString());
         }
 
-        internal virtual BoundingBox Box() => G.GetBoundingBox(true);
+        internal virtual BoundingBox Box() => StoredGeometry.GetBoundingBox(true);
 
         public Material GetMaterial(bool frontMaterial) =>
-            Doc.Materials[A.MatIndex(Doc)] is { IsDeleted: false } m ? m : new Material();
+            Doc.Materials[StoredAttributes.MatIndex(Doc)] is { IsDeleted: false } m ? m : new Material();
 
-        public RenderMaterial? RenderMaterial => ObjectAttributes.Rm(Doc, A.MatIndex(Doc));
+        public RenderMaterial? RenderMaterial => ObjectAttributes.RenderMaterialAt(Doc, StoredAttributes.MatIndex(Doc));
 
         public Mesh[] GetMeshes(MeshType meshType)
         {
-            var brep = G switch { Brep b => b, Extrusion x => x.ToBrep(), Surface f => f.ToBrep(), _ => null };
+            var brep = StoredGeometry switch { Brep b => b, Extrusion x => x.ToBrep(), Surface f => f.ToBrep(), _ => null };
             return brep == null ? Array.Empty<Mesh>() : Mesh.CreateFromBrep(brep, MeshParameters ?? Doc.GetCurrentMeshingParameters()) ?? Array.Empty<Mesh>();
         }
 
@@ -215,14 +215,14 @@ namespace Rhino.DocObjects
     public class InstanceObject : RhinoObject
     {
         internal InstanceObject() { }
-        internal InstanceReferenceGeometry R => (InstanceReferenceGeometry)G;
-        public InstanceDefinition? InstanceDefinition => Doc.InstanceDefinitions.Find(R.ParentIdefId, true);
-        public Transform InstanceXform => R.Xform;
+        internal InstanceReferenceGeometry Reference => (InstanceReferenceGeometry)StoredGeometry;
+        public InstanceDefinition? InstanceDefinition => Doc.InstanceDefinitions.Find(Reference.ParentIdefId, true);
+        public Transform InstanceXform => Reference.Xform;
 
         internal override BoundingBox Box()
         {
             var box = BoundingBox.Unset;
-            var xform = R.Xform;
+            var xform = Reference.Xform;
             foreach (var child in InstanceDefinition?.GetObjects() ?? Array.Empty<RhinoObject>())
             {
                 var b = child.Box();
@@ -236,7 +236,7 @@ namespace Rhino.DocObjects
     {
         internal LightObject() { }
         // A copy: changes reach the document through doc.Lights.Modify.
-        public Light LightGeometry => (Light)G.Duplicate();
+        public Light LightGeometry => (Light)StoredGeometry.Duplicate();
     }
 
     public class ObjectEnumeratorSettings

@@ -22,12 +22,12 @@ public abstract class GeometryBase
 
 internal static class GeometryMath
 {
-    internal const int Seg = 48;
-    static readonly uint[] T = Enumerable.Range(0, 256).Select(n => { uint c = (uint)n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; return c; }).ToArray();
+    internal const int CircleSegments = 48;
+    static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(n => { uint c = (uint)n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; return c; }).ToArray();
     internal static uint Crc(uint crc, IEnumerable<double> data)
     {
         crc = ~crc;
-        foreach (var d in data) foreach (var b in BitConverter.GetBytes(d == 0 ? 0.0 : d)) crc = T[(crc ^ b) & 0xff] ^ (crc >> 8);
+        foreach (var d in data) foreach (var b in BitConverter.GetBytes(d == 0 ? 0.0 : d)) crc = CrcTable[(crc ^ b) & 0xff] ^ (crc >> 8);
         return ~crc;
     }
     internal static IEnumerable<double> D(Point3d p) { yield return p.X; yield return p.Y; yield return p.Z; }

@@ -26,7 +26,7 @@ public class BrepFace
 // A Brep here is a list of planar polygon faces over shared welded vertices; edges are the faces' sides.
 public class Brep : GeometryBase, IFacets
 {
-    List<Point3d> P = new(); List<int[]> F = new();
+    List<Point3d> Points = new(); List<int[]> Polygons = new();
     (int a, int b)[]? e; int[]? use; Dictionary<(int, int), int>? em;
     Brep() { }
 
@@ -42,13 +42,13 @@ public class Brep : GeometryBase, IFacets
             foreach (var p in f)
             {
                 var key = ((long)Math.Round(p.X / q), (long)Math.Round(p.Y / q), (long)Math.Round(p.Z / q));
-                if (!keys.TryGetValue(key, out int i)) { i = b.P.Count; keys[key] = i; b.P.Add(p); }
+                if (!keys.TryGetValue(key, out int i)) { i = b.Points.Count; keys[key] = i; b.Points.Add(p); }
                 if (loop.Count == 0 || loop[^1] != i) loop.Add(i);
             }
             while (loop.Count > 1 && loop[0] == loop[^1]) loop.RemoveAt(loop.Count - 1);
-            if (loop.Count >= 3) b.F.Add(loop.ToArray());
+            if (loop.Count >= 3) b.Polygons.Add(loop.ToArray());
         }
-        if (b.F.Count == 0) return null;
+        if (b.Polygons.Count == 0) return null;
         if (b.IsSolid && GeometryMath.Signed(b.Tris()) < 0) b.Flip();
         return b;
     }
@@ -63,12 +63,12 @@ public class Brep : GeometryBase, IFacets
         return Make(fs);
     }
 
-    void Flip() => F = F.Select(f => Enumerable.Reverse(f).ToArray()).ToList();
+    void Flip() => Polygons = Polygons.Select(f => Enumerable.Reverse(f).ToArray()).ToList();
     void Topo()
     {
         if (e != null) return;
         var map = new Dictionary<(int, int), int>(); var el = new List<(int, int)>(); var u = new List<int>();
-        foreach (var f in F)
+        foreach (var f in Polygons)
             for (int i = 0; i < f.Length; i++)
             {
                 int a = f[i], c = f[(i + 1) % f.Length]; var k = (Math.Min(a, c), Math.Max(a, c));
@@ -77,18 +77,18 @@ public class Brep : GeometryBase, IFacets
             }
         em = map; use = u.ToArray(); e = el.ToArray();
     }
-    internal IEnumerable<Point3d[]> Loops() => F.Select(f => f.Select(i => P[i]).ToArray());
+    internal IEnumerable<Point3d[]> Loops() => Polygons.Select(f => f.Select(i => Points[i]).ToArray());
     IEnumerable<(Point3d a, Point3d b, Point3d c)> IFacets.Tris() => Tris();
     internal IEnumerable<(Point3d a, Point3d b, Point3d c)> Tris()
     {
         foreach (var q in Loops()) { var t = GeometryMath.Tris(q); for (int i = 0; i + 2 < t.Count; i += 3) yield return (q[t[i]], q[t[i + 1]], q[t[i + 2]]); }
     }
 
-    public IReadOnlyList<BrepVertex> Vertices => P.Select(p => new BrepVertex(p)).ToList();
-    public IReadOnlyList<BrepEdge> Edges { get { Topo(); return e!.Select((x, i) => new BrepEdge(P[x.a], P[x.b], use![i])).ToList(); } }
-    public IReadOnlyList<BrepFace> Faces => F.Select(f => new BrepFace()).ToList();
-    public bool IsSolid { get { Topo(); return F.Count > 0 && use!.All(c => c == 2); } }
-    public bool IsValid => F.Count > 0;
+    public IReadOnlyList<BrepVertex> Vertices => Points.Select(p => new BrepVertex(p)).ToList();
+    public IReadOnlyList<BrepEdge> Edges { get { Topo(); return e!.Select((x, i) => new BrepEdge(Points[x.a], Points[x.b], use![i])).ToList(); } }
+    public IReadOnlyList<BrepFace> Faces => Polygons.Select(f => new BrepFace()).ToList();
+    public bool IsSolid { get { Topo(); return Polygons.Count > 0 && use!.All(c => c == 2); } }
+    public bool IsValid => Polygons.Count > 0;
     public Point3d ClosestPoint(Point3d testPoint) => GeometryMath.Closest(Tris(), testPoint);
     public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Edges.Where(x => !nakedOnly || x.Uses == 1).Select(x => (Curve)new LineCurve(x.Line)).ToArray();
 
@@ -96,7 +96,7 @@ public class Brep : GeometryBase, IFacets
     public Brep? CapPlanarHoles(double tolerance)
     {
         Topo(); var nx = new Dictionary<int, int>();
-        foreach (var f in F)
+        foreach (var f in Polygons)
             for (int i = 0; i < f.Length; i++)
             {
                 int a = f[i], c = f[(i + 1) % f.Length];
@@ -108,8 +108,8 @@ public class Brep : GeometryBase, IFacets
             if (seen.Contains(s)) continue;
             var l = new List<int>(); int v = s;
             while (seen.Add(v) && nx.TryGetValue(v, out int w)) { l.Add(v); v = w; }
-            var pts = l.Select(i => P[i]).ToList();
-            if (v == s && l.Count >= 3 && l.Count < P.Count && GeometryMath.Planar(pts, Math.Max(tolerance, 1e-9), out _)) caps.Add(pts);
+            var pts = l.Select(i => Points[i]).ToList();
+            if (v == s && l.Count >= 3 && l.Count < Points.Count && GeometryMath.Planar(pts, Math.Max(tolerance, 1e-9), out _)) caps.Add(pts);
         }
         return caps.Count == 0 ? null : Make(Loops().Cast<IList<Point3d>>().Concat(caps));
     }
@@ -132,13 +132,13 @@ public class Brep : GeometryBase, IFacets
 
     public override bool Transform(Transform xform)
     {
-        P = P.Select(p => xform * p).ToList();
+        Points = Points.Select(p => xform * p).ToList();
         if (xform.Det3 < 0) Flip();
         return true;
     }
-    internal override void Deep() { P = new(P); F = new(F); }
-    internal override IEnumerable<Point3d> BoxPoints() => P;
-    internal override IEnumerable<double> Data() => GeometryMath.D(P).Concat(F.SelectMany(f => f.Select(i => (double)i).Append(-1)));
+    internal override void Deep() { Points = new(Points); Polygons = new(Polygons); }
+    internal override IEnumerable<Point3d> BoxPoints() => Points;
+    internal override IEnumerable<double> Data() => GeometryMath.D(Points).Concat(Polygons.SelectMany(f => f.Select(i => (double)i).Append(-1)));
 }
 
 public class Surface : GeometryBase

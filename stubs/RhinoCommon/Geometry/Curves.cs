@@ -13,22 +13,22 @@ public abstract class Curve : GeometryBase
     public abstract NurbsCurve? ToNurbsCurve();
     // Span ends in parameter; Vs: the vertices when the curve is exactly piecewise linear between its breaks.
     internal abstract double[] Breaks();
-    internal virtual Point3d[]? Vs => null;
-    internal virtual int Per => Vs != null ? 1 : 48;
+    internal virtual Point3d[]? Vertices => null;
+    internal virtual int SamplesPerSpan => Vertices != null ? 1 : 48;
     public int SpanCount => Breaks().Length - 1;
     public Point3d PointAtStart => PointAt(Domain.T0);
     public Point3d PointAtEnd => PointAt(Domain.T1);
-    public virtual bool IsClosed => Vs is not { Length: < 4 } && PointAtStart.DistanceTo(PointAtEnd) < 1e-9;
+    public virtual bool IsClosed => Vertices is not { Length: < 4 } && PointAtStart.DistanceTo(PointAtEnd) < 1e-9;
     public static Curve? CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.ControlPoint(points.ToList(), degree);
     public static Curve? CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Interpolate(points.ToList(), degree);
 
-    internal double[] Ts(int per)
+    internal double[] SampleParameters(int per)
     {
         var b = Breaks(); var l = new List<double> { b[0] };
         for (int i = 0; i + 1 < b.Length; i++) for (int k = 1; k <= per; k++) l.Add(k == per ? b[i + 1] : b[i] + (b[i + 1] - b[i]) * k / per);
         return l.ToArray();
     }
-    internal Point3d[] Pts(int per) => Ts(per).Select(PointAt).ToArray();
+    internal Point3d[] SamplePoints(int per) => SampleParameters(per).Select(PointAt).ToArray();
     static double Len(Point3d[] p) { double s = 0; for (int i = 1; i < p.Length; i++) s += p[i - 1].DistanceTo(p[i]); return s; }
     static double Tern(double lo, double hi, Func<double, double> f)
     {
@@ -37,13 +37,13 @@ public abstract class Curve : GeometryBase
     }
     public virtual double GetLength()
     {
-        double a = Len(Pts(Per));
-        return Vs != null ? a : (4 * Len(Pts(2 * Per)) - a) / 3;
+        double a = Len(SamplePoints(SamplesPerSpan));
+        return Vertices != null ? a : (4 * Len(SamplePoints(2 * SamplesPerSpan)) - a) / 3;
     }
     // Parameters at the given fractions of the length, from a table of chord lengths.
     internal double[] AtLengths(IEnumerable<double> fractions)
     {
-        var t = Ts(Per); var p = t.Select(PointAt).ToArray(); var c = new double[p.Length];
+        var t = SampleParameters(SamplesPerSpan); var p = t.Select(PointAt).ToArray(); var c = new double[p.Length];
         for (int i = 1; i < p.Length; i++) c[i] = c[i - 1] + p[i - 1].DistanceTo(p[i]);
         return fractions.Select(f =>
         {
@@ -63,11 +63,11 @@ public abstract class Curve : GeometryBase
     }
     public bool ClosestPoint(Point3d testPoint, out double t)
     {
-        var ts = Ts(Per); int n = ts.Length; t = ts[0];
+        var ts = SampleParameters(SamplesPerSpan); int n = ts.Length; t = ts[0];
         double D(double x) => PointAt(x).DistanceTo(testPoint);
         if (n < 2) return true;
         var spans = new List<int>();
-        if (Vs != null) spans.AddRange(Enumerable.Range(0, n - 1));
+        if (Vertices != null) spans.AddRange(Enumerable.Range(0, n - 1));
         else
         {
             int bi = 0; double bd = double.MaxValue;
@@ -78,7 +78,7 @@ public abstract class Curve : GeometryBase
         double best = double.MaxValue;
         foreach (int i in spans)
         {
-            double x = Vs != null ? ts[i] + (ts[i + 1] - ts[i]) * Math.Clamp(new Line(PointAt(ts[i]), PointAt(ts[i + 1])).ClosestParameter(testPoint), 0, 1)
+            double x = Vertices != null ? ts[i] + (ts[i + 1] - ts[i]) * Math.Clamp(new Line(PointAt(ts[i]), PointAt(ts[i + 1])).ClosestParameter(testPoint), 0, 1)
                 : Polish(Tern(ts[i], ts[i + 1], D), ts[i], ts[i + 1], testPoint), d = D(x);
             if (d < best) { best = d; t = x; }
         }
@@ -102,20 +102,20 @@ public abstract class Curve : GeometryBase
     }
     public bool IsLinear(double tolerance = 1e-9)
     {
-        var p = Pts(Per); var l = new Line(p[0], p[^1]);
+        var p = SamplePoints(SamplesPerSpan); var l = new Line(p[0], p[^1]);
         return l.IsValid && p.All(q => l.ClosestPoint(q, true).DistanceTo(q) <= tolerance);
     }
-    public bool IsPlanar(double tolerance = 1e-9) => GeometryMath.Planar(Pts(Per), tolerance, out _);
-    public bool TryGetPolyline(out Polyline polyline) { polyline = Vs is { } v ? new Polyline(v) : null!; return Vs != null; }
+    public bool IsPlanar(double tolerance = 1e-9) => GeometryMath.Planar(SamplePoints(SamplesPerSpan), tolerance, out _);
+    public bool TryGetPolyline(out Polyline polyline) { polyline = Vertices is { } v ? new Polyline(v) : null!; return Vertices != null; }
     bool OnCircle(Arc a, double tolerance)
     {
         double tol = Math.Max(tolerance, a.Radius * 1e-9);
-        return a.IsValid && Pts(Per).All(p => Math.Abs((p - a.Center) * a.Plane.ZAxis) <= tol && Math.Abs(p.DistanceTo(a.Center) - a.Radius) <= tol);
+        return a.IsValid && SamplePoints(SamplesPerSpan).All(p => Math.Abs((p - a.Center) * a.Plane.ZAxis) <= tol && Math.Abs(p.DistanceTo(a.Center) - a.Radius) <= tol);
     }
     public virtual bool TryGetCircle(out Circle circle, double tolerance = 1e-9)
     {
         circle = default; var d = Domain;
-        if (Vs != null || !IsClosed) return false;
+        if (Vertices != null || !IsClosed) return false;
         var a = new Arc(PointAt(d.T0), PointAt(d.ParameterAt(1 / 3.0)), PointAt(d.ParameterAt(2 / 3.0)));
         if (!OnCircle(a, tolerance)) return false;
         circle = new Circle(a.Plane, a.Radius); return true;
@@ -123,7 +123,7 @@ public abstract class Curve : GeometryBase
     public virtual bool TryGetArc(out Arc arc, double tolerance = 1e-9)
     {
         arc = default;
-        if (Vs != null) return false;
+        if (Vertices != null) return false;
         if (TryGetCircle(out var c, tolerance)) { arc = new Arc(c, new Interval(0, 2 * Math.PI)); return true; }
         var a = new Arc(PointAtStart, PointAt(Domain.Mid), PointAtEnd);
         if (!OnCircle(a, tolerance)) return false;
@@ -131,7 +131,7 @@ public abstract class Curve : GeometryBase
     }
     public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
     {
-        if (Vs is { } v) return new PolylineCurve(v);
+        if (Vertices is { } v) return new PolylineCurve(v);
         var r = new List<Point3d> { PointAtStart };
         void R(double a, double b, Point3d pa, Point3d pb, int d)
         {
@@ -141,14 +141,14 @@ public abstract class Curve : GeometryBase
                 || (maximumLength > 0 && pa.DistanceTo(pb) > maximumLength));
             if (split) { R(a, m, pa, pm, d + 1); R(m, b, pm, pb, d + 1); } else r.Add(pb);
         }
-        var t = Ts(4);
+        var t = SampleParameters(4);
         for (int i = 0; i + 1 < t.Length; i++) R(t[i], t[i + 1], PointAt(t[i]), PointAt(t[i + 1]), 0);
         return new PolylineCurve(r);
     }
     internal override IEnumerable<Point3d> BoxPoints()
     {
-        var t = Ts(Per); var p = t.Select(PointAt).ToList();
-        if (Vs != null || t.Length < 2) return p;
+        var t = SampleParameters(SamplesPerSpan); var p = t.Select(PointAt).ToList();
+        if (Vertices != null || t.Length < 2) return p;
         var r = new List<Point3d>(p);
         for (int ax = 0; ax < 3; ax++) foreach (int sg in new[] { 1, -1 })
         {
@@ -158,7 +158,7 @@ public abstract class Curve : GeometryBase
         }
         return r;
     }
-    internal override IEnumerable<double> Data() => GeometryMath.D(Pts(Per)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
+    internal override IEnumerable<double> Data() => GeometryMath.D(SamplePoints(SamplesPerSpan)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
 }
 
 public class LineCurve : Curve
@@ -170,9 +170,9 @@ public class LineCurve : Curve
     public override Interval Domain => new(0, 1);
     public override Point3d PointAt(double t) => a + (b - a) * t;
     public override int Degree => 1;
-    internal override Point3d[] Vs => new[] { a, b };
+    internal override Point3d[] Vertices => new[] { a, b };
     internal override double[] Breaks() => new[] { 0.0, 1 };
-    public override NurbsCurve ToNurbsCurve() => NurbsCurve.Make(1, new[] { 0.0, 1 }, Vs, null);
+    public override NurbsCurve ToNurbsCurve() => NurbsCurve.Make(1, new[] { 0.0, 1 }, Vertices, null);
     public override bool Transform(Transform xform) { a = xform * a; b = xform * b; return true; }
 }
 
@@ -188,7 +188,7 @@ public class PolylineCurve : Curve
         return p[i] + (p[i + 1] - p[i]) * (t - i);
     }
     public override int Degree => 1;
-    internal override Point3d[] Vs => p;
+    internal override Point3d[] Vertices => p;
     internal override double[] Breaks() => Enumerable.Range(0, Math.Max(1, p.Length)).Select(i => (double)i).ToArray();
     public override NurbsCurve? ToNurbsCurve() => p.Length < 2 ? null : NurbsCurve.Make(1, Breaks(), p, null);
     public override bool Transform(Transform xform) { p = p.Select(q => xform * q).ToArray(); return true; }
@@ -203,7 +203,7 @@ public class ArcCurve : Curve
     public override Point3d PointAt(double t) => a.PointAt(t);
     public override int Degree => 2;
     public override bool IsClosed => a.IsCircle;
-    internal override int Per => 64;
+    internal override int SamplesPerSpan => 64;
     internal override double[] Breaks() => new[] { a.AngleDomain.T0, a.AngleDomain.T1 };
     public override double GetLength() => a.Length;
     public override bool TryGetCircle(out Circle circle, double tolerance = 1e-9) { circle = new Circle(a.Plane, a.Radius); return a.IsCircle; }
@@ -240,10 +240,10 @@ public class NurbsCurve : Curve
     public NurbsCurveKnotList Knots => new(k);
     public override int Degree => p;
     public bool IsRational => Enumerable.Range(0, N).Any(i => cv[4 * i + 3] != 1);
-    internal Point3d CP(int i) => new Point3d(cv[4 * i], cv[4 * i + 1], cv[4 * i + 2]) / cv[4 * i + 3];
+    internal Point3d ControlPoint(int i) => new Point3d(cv[4 * i], cv[4 * i + 1], cv[4 * i + 2]) / cv[4 * i + 3];
     public override Interval Domain => new(k[p - 1], k[N - 1]);
     public override bool IsClosed => N > 2 && base.IsClosed;
-    internal override Point3d[]? Vs => p == 1 && !IsRational ? Enumerable.Range(0, N).Select(CP).ToArray() : null;
+    internal override Point3d[]? Vertices => p == 1 && !IsRational ? Enumerable.Range(0, N).Select(ControlPoint).ToArray() : null;
     internal override double[] Breaks() => k.Skip(p - 1).Take(N - p + 1).Distinct().ToArray();
     public override Point3d PointAt(double t)
     {
@@ -265,7 +265,7 @@ public class NurbsCurve : Curve
     {
         for (int i = 0; i < N; i++)
         {
-            double w = cv[4 * i + 3]; var q = xform * CP(i);
+            double w = cv[4 * i + 3]; var q = xform * ControlPoint(i);
             cv[4 * i] = q.X * w; cv[4 * i + 1] = q.Y * w; cv[4 * i + 2] = q.Z * w;
         }
         return true;

@@ -75,10 +75,10 @@ public struct Sphere
     {
         if (!IsValid) return null;
         var c = Center; double r = Radius;
-        return Brep.Grid(GeometryMath.Seg, GeometryMath.Seg / 2, (i, j) =>
+        return Brep.Grid(GeometryMath.CircleSegments, GeometryMath.CircleSegments / 2, (i, j) =>
         {
-            double u = 2 * Math.PI * i / GeometryMath.Seg, v = 2 * Math.PI * j / GeometryMath.Seg - Math.PI / 2;
-            if (j == 0 || j == GeometryMath.Seg / 2) return c + new Vector3d(0, 0, j == 0 ? -r : r);
+            double u = 2 * Math.PI * i / GeometryMath.CircleSegments, v = 2 * Math.PI * j / GeometryMath.CircleSegments - Math.PI / 2;
+            if (j == 0 || j == GeometryMath.CircleSegments / 2) return c + new Vector3d(0, 0, j == 0 ? -r : r);
             return c + new Vector3d(Math.Cos(u) * Math.Cos(v), Math.Sin(u) * Math.Cos(v), Math.Sin(v)) * r;
         });
     }
@@ -94,7 +94,7 @@ public struct Cylinder
     {
         if (!IsValid) return null;
         var c = BaseCircle; var h = c.Plane.ZAxis * TotalHeight;
-        return Brep.Grid(GeometryMath.Seg, 1, (i, j) => c.PointAt(2 * Math.PI * i / GeometryMath.Seg) + h * j, capBottom, capTop);
+        return Brep.Grid(GeometryMath.CircleSegments, 1, (i, j) => c.PointAt(2 * Math.PI * i / GeometryMath.CircleSegments) + h * j, capBottom, capTop);
     }
 }
 
@@ -111,6 +111,6 @@ public struct Cone
     {
         if (!IsValid) return null;
         var pl = Plane; pl.Origin = BasePoint; var c = new Circle(pl, Radius); var apex = ApexPoint;
-        return Brep.Grid(GeometryMath.Seg, 1, (i, j) => j == 0 ? apex : c.PointAt(2 * Math.PI * i / GeometryMath.Seg), false, capBottom);
+        return Brep.Grid(GeometryMath.CircleSegments, 1, (i, j) => j == 0 ? apex : c.PointAt(2 * Math.PI * i / GeometryMath.CircleSegments), false, capBottom);
     }
 }

@@ -135,63 +135,63 @@ namespace Rhino.Render
     // Named values of a document setting; a change calls doc.Changed(), and undo takes the values back.
     internal sealed class Values : IUndoState, IUndoDelta
     {
-        internal Dictionary<string, object> D;
+        internal Dictionary<string, object> Entries;
         readonly RhinoDoc? doc;
-        internal Values(RhinoDoc? doc, Dictionary<string, object> d) { this.doc = doc; D = d; doc?.UndoParts.Add(this); }
-        internal T Get<T>([CallerMemberName] string k = "") => (T)D[k];
+        internal Values(RhinoDoc? doc, Dictionary<string, object> d) { this.doc = doc; Entries = d; doc?.UndoParts.Add(this); }
+        internal T Get<T>([CallerMemberName] string k = "") => (T)Entries[k];
         internal void Set(object v, [CallerMemberName] string k = "")
         {
-            if (Equals(D[k], v)) return;
-            D[k] = v; doc?.Changed();
+            if (Equals(Entries[k], v)) return;
+            Entries[k] = v; doc?.Changed();
         }
-        public object SaveState() => new Dictionary<string, object>(D);
+        public object SaveState() => new Dictionary<string, object>(Entries);
         public void RestoreState(object state) => Revert(state, SaveState());
         public void Revert(object target, object other)
         {
             var (t, o) = ((Dictionary<string, object>)target, (Dictionary<string, object>)other);
-            foreach (var k in t.Keys) if (!Equals(t[k], o[k])) D[k] = t[k];
+            foreach (var k in t.Keys) if (!Equals(t[k], o[k])) Entries[k] = t[k];
         }
     }
 
     public abstract class DocumentSetting
     {
-        internal Values V = null!;
+        internal Values Values = null!;
         public void BeginChange(RenderContent.ChangeContexts changeContext) { }
         public void EndChange() { }
     }
 
     public sealed class Sun : DocumentSetting
     {
-        internal Sun(RhinoDoc doc) => V = new Values(doc, new()
+        internal Sun(RhinoDoc doc) => Values = new Values(doc, new()
         {
             [nameof(Enabled)] = false, [nameof(ManualControlOn)] = false, [nameof(Azimuth)] = 0.0, [nameof(Altitude)] = 45.0,
             [nameof(Latitude)] = 0.0, [nameof(Longitude)] = 0.0, [nameof(North)] = 90.0, [nameof(Intensity)] = 1.0,
             [nameof(TimeZone)] = 0.0, [nameof(DaylightSavingOn)] = false
         });
-        public bool Enabled { get => V.Get<bool>(); set => V.Set(value); }
-        public bool ManualControlOn { get => V.Get<bool>(); set => V.Set(value); }
-        public double Azimuth { get => V.Get<double>(); set => V.Set(value); }
-        public double Altitude { get => V.Get<double>(); set => V.Set(value); }
-        public double Latitude { get => V.Get<double>(); set => V.Set(value); }
-        public double Longitude { get => V.Get<double>(); set => V.Set(value); }
-        public double North { get => V.Get<double>(); set => V.Set(value); }
-        public double Intensity { get => V.Get<double>(); set => V.Set(value); }
-        public double TimeZone => V.Get<double>();
-        public bool DaylightSavingOn => V.Get<bool>();
+        public bool Enabled { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool ManualControlOn { get => Values.Get<bool>(); set => Values.Set(value); }
+        public double Azimuth { get => Values.Get<double>(); set => Values.Set(value); }
+        public double Altitude { get => Values.Get<double>(); set => Values.Set(value); }
+        public double Latitude { get => Values.Get<double>(); set => Values.Set(value); }
+        public double Longitude { get => Values.Get<double>(); set => Values.Set(value); }
+        public double North { get => Values.Get<double>(); set => Values.Set(value); }
+        public double Intensity { get => Values.Get<double>(); set => Values.Set(value); }
+        public double TimeZone => Values.Get<double>();
+        public bool DaylightSavingOn => Values.Get<bool>();
     }
 
     public sealed class GroundPlane : DocumentSetting
     {
-        internal GroundPlane(RhinoDoc doc) => V = new Values(doc, new()
+        internal GroundPlane(RhinoDoc doc) => Values = new Values(doc, new()
         {
             [nameof(Enabled)] = false, [nameof(AutoAltitude)] = true, [nameof(Altitude)] = 0.0,
             [nameof(ShadowOnly)] = false, [nameof(ShowUnderside)] = false
         });
-        public bool Enabled { get => V.Get<bool>(); set => V.Set(value); }
-        public bool AutoAltitude { get => V.Get<bool>(); set => V.Set(value); }
-        public double Altitude { get => V.Get<double>(); set => V.Set(value); }
-        public bool ShadowOnly { get => V.Get<bool>(); set => V.Set(value); }
-        public bool ShowUnderside { get => V.Get<bool>(); set => V.Set(value); }
+        public bool Enabled { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool AutoAltitude { get => Values.Get<bool>(); set => Values.Set(value); }
+        public double Altitude { get => Values.Get<double>(); set => Values.Set(value); }
+        public bool ShadowOnly { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool ShowUnderside { get => Values.Get<bool>(); set => Values.Set(value); }
     }
 
     public sealed class SafeFrame : DocumentSetting
@@ -203,19 +203,19 @@ namespace Rhino.Render
             [nameof(TitleFrameOn)] = true, [nameof(TitleFrameLinked)] = true, [nameof(TitleFrameXScale)] = 0.8, [nameof(TitleFrameYScale)] = 0.8,
             [nameof(FieldsOn)] = false
         };
-        internal SafeFrame(Dictionary<string, object> d) => V = new Values(null, new(d));
-        public bool Enabled { get => V.Get<bool>(); set => V.Set(value); }
-        public bool PerspectiveOnly { get => V.Get<bool>(); set => V.Set(value); }
-        public bool LiveFrameOn { get => V.Get<bool>(); set => V.Set(value); }
-        public bool ActionFrameOn { get => V.Get<bool>(); set => V.Set(value); }
-        public bool ActionFrameLinked { get => V.Get<bool>(); set => V.Set(value); }
-        public double ActionFrameXScale { get => V.Get<double>(); set => V.Set(value); }
-        public double ActionFrameYScale { get => V.Get<double>(); set => V.Set(value); }
-        public bool TitleFrameOn { get => V.Get<bool>(); set => V.Set(value); }
-        public bool TitleFrameLinked { get => V.Get<bool>(); set => V.Set(value); }
-        public double TitleFrameXScale { get => V.Get<double>(); set => V.Set(value); }
-        public double TitleFrameYScale { get => V.Get<double>(); set => V.Set(value); }
-        public bool FieldsOn { get => V.Get<bool>(); set => V.Set(value); }
+        internal SafeFrame(Dictionary<string, object> d) => Values = new Values(null, new(d));
+        public bool Enabled { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool PerspectiveOnly { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool LiveFrameOn { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool ActionFrameOn { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool ActionFrameLinked { get => Values.Get<bool>(); set => Values.Set(value); }
+        public double ActionFrameXScale { get => Values.Get<double>(); set => Values.Set(value); }
+        public double ActionFrameYScale { get => Values.Get<double>(); set => Values.Set(value); }
+        public bool TitleFrameOn { get => Values.Get<bool>(); set => Values.Set(value); }
+        public bool TitleFrameLinked { get => Values.Get<bool>(); set => Values.Set(value); }
+        public double TitleFrameXScale { get => Values.Get<double>(); set => Values.Set(value); }
+        public double TitleFrameYScale { get => Values.Get<double>(); set => Values.Set(value); }
+        public bool FieldsOn { get => Values.Get<bool>(); set => Values.Set(value); }
     }
 
     // A copy of the document's settings: assign it back to doc.RenderSettings to store it.

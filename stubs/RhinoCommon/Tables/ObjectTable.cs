@@ -16,7 +16,7 @@ namespace Rhino.DocObjects.Tables
 
         // Deleted objects are found too, as Rhino keeps them for undo.
         public RhinoObject? FindId(Guid id) => _ids.TryGetValue(id, out var o) ? o : null;
-        internal RhinoObject? Live(Guid id) => FindId(id) is { IsDeleted: false } o && !o.A.Idef ? o : null;
+        internal RhinoObject? Live(Guid id) => FindId(id) is { IsDeleted: false } o && !o.StoredAttributes.Idef ? o : null;
 
         internal Guid Add(GeometryBase g, ObjectAttributes? attributes, bool idef = false)
         {
@@ -24,7 +24,7 @@ namespace Rhino.DocObjects.Tables
             var a = attributes?.Duplicate() ?? Doc.CreateDefaultAttributes();
             if (Doc.Layers.Get(a.LayerIndex) is not { IsDeleted: false }) a.LayerIndex = Doc.CurrentLayer;
             a.Idef = idef;
-            (o.Id, o.Doc, o.G, o.A) = (Guid.NewGuid(), Doc, g, a);
+            (o.Id, o.Doc, o.StoredGeometry, o.StoredAttributes) = (Guid.NewGuid(), Doc, g, a);
             All.Add(o);
             _ids[o.Id] = o;
             Doc.Changed();
@@ -61,14 +61,14 @@ namespace Rhino.DocObjects.Tables
 
         internal void Replace(RhinoObject o, GeometryBase g)
         {
-            o.G = g;
+            o.StoredGeometry = g;
             Doc.Changed();
             Doc.OnObject(3, o);
         }
 
         internal void SetAttributes(RhinoObject o, ObjectAttributes a)
         {
-            (a.Idef, o.A) = (o.A.Idef, a);
+            (a.Idef, o.StoredAttributes) = (o.StoredAttributes.Idef, a);
             if (a.Mode != ObjectMode.Normal) o.Selected = false;
             Doc.Changed();
             Doc.OnObject(4, o);
@@ -76,7 +76,7 @@ namespace Rhino.DocObjects.Tables
 
         internal bool SetMesh(RhinoObject o, MeshingParameters? mp)
         {
-            if (o.IsDeleted || o.G is not (Brep or Extrusion or Surface or SubD)) return false;
+            if (o.IsDeleted || o.StoredGeometry is not (Brep or Extrusion or Surface or SubD)) return false;
             o.MeshParameters = mp;
             Doc.Changed();
             Doc.OnObject(4, o);
@@ -89,14 +89,14 @@ namespace Rhino.DocObjects.Tables
         public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal)
         {
             if (Live(objectId) is not { IsLocked: false } o) return Guid.Empty;
-            var g = o.G.Duplicate();
+            var g = o.StoredGeometry.Duplicate();
             if (!g.Transform(xform)) return Guid.Empty;
-            if (!deleteOriginal) return Add(g, o.A);
+            if (!deleteOriginal) return Add(g, o.StoredAttributes);
             Replace(o, g);
             return o.Id;
         }
 
-        public Guid Duplicate(Guid objectId) => Live(objectId) is { } o ? Add(o.G.Duplicate(), o.A) : Guid.Empty;
+        public Guid Duplicate(Guid objectId) => Live(objectId) is { } o ? Add(o.StoredGeometry.Duplicate(), o.StoredAttributes) : Guid.Empty;
 
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
         {
@@ -113,9 +113,9 @@ namespace Rhino.DocObjects.Tables
 
         bool SetMode(Guid id, ObjectMode to, ObjectMode from = ObjectMode.Normal)
         {
-            if (Live(id) is not { } o || (o.A.Mode != to && o.A.Mode != from)) return false;
-            if (o.A.Mode == to) return true;
-            var a = o.A.Duplicate();
+            if (Live(id) is not { } o || (o.StoredAttributes.Mode != to && o.StoredAttributes.Mode != from)) return false;
+            if (o.StoredAttributes.Mode == to) return true;
+            var a = o.StoredAttributes.Duplicate();
             a.Mode = to;
             SetAttributes(o, a);
             return true;
@@ -128,7 +128,7 @@ namespace Rhino.DocObjects.Tables
             var changed = new List<RhinoObject>();
             foreach (var id in objectIds)
             {
-                if (Live(id) is not { } o || (select && o.A.Mode != ObjectMode.Normal)) continue;
+                if (Live(id) is not { } o || (select && o.StoredAttributes.Mode != ObjectMode.Normal)) continue;
                 count++;
                 if (o.Selected != select) { o.Selected = select; changed.Add(o); }
             }
@@ -148,7 +148,7 @@ namespace Rhino.DocObjects.Tables
             All.Where(o => o.Selected && !o.IsDeleted && (includeLights || o is not LightObject)).ToList();
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) => All.Where(o =>
-            (!o.IsDeleted || settings.DeletedObjects) && (o.A.Idef ? settings.IdefObjects : settings.ActiveObjects)
+            (!o.IsDeleted || settings.DeletedObjects) && (o.StoredAttributes.Idef ? settings.IdefObjects : settings.ActiveObjects)
             && (o is not LightObject || settings.IncludeLights)
             && (o.IsHidden ? settings.HiddenObjects : o.IsLocked ? settings.LockedObjects : settings.NormalObjects)).ToList();
 
@@ -159,14 +159,14 @@ namespace Rhino.DocObjects.Tables
             {
                 var box = BoundingBox.Unset;
                 foreach (var o in All)
-                    if (!o.IsDeleted && !o.A.Idef && !o.IsHidden && o is not LightObject && Doc.Layers.Get(o.A.LayerIndex) is { IsVisible: true }
+                    if (!o.IsDeleted && !o.StoredAttributes.Idef && !o.IsHidden && o is not LightObject && Doc.Layers.Get(o.StoredAttributes.LayerIndex) is { IsVisible: true }
                         && o.Box() is { IsValid: true } b)
                         box.Union(b);
                 return box;
             }
         }
 
-        object IUndoState.SaveState() => All.Select(o => (Snap)(o, o.G, o.A, o.IsDeleted, o.MeshParameters)).ToArray();
+        object IUndoState.SaveState() => All.Select(o => (Snap)(o, o.StoredGeometry, o.StoredAttributes, o.IsDeleted, o.MeshParameters)).ToArray();
 
         void IUndoState.RestoreState(object state) => ((IUndoDelta)this).Revert(state, ((IUndoState)this).SaveState());
 
@@ -186,12 +186,12 @@ namespace Rhino.DocObjects.Tables
         {
             if (o.IsDeleted != s.deleted)
             {
-                (o.G, o.A, o.MeshParameters, o.IsDeleted, o.Selected) = (s.g, s.a, s.mp, s.deleted, false);
+                (o.StoredGeometry, o.StoredAttributes, o.MeshParameters, o.IsDeleted, o.Selected) = (s.g, s.a, s.mp, s.deleted, false);
                 Doc.OnObject(s.deleted ? 1 : 2, o);
                 return;
             }
-            if ((object)o.G != s.g) { o.G = s.g; Doc.OnObject(3, o); }
-            if ((object)o.A != s.a || (object?)o.MeshParameters != s.mp) { (o.A, o.MeshParameters) = (s.a, s.mp); Doc.OnObject(4, o); }
+            if ((object)o.StoredGeometry != s.g) { o.StoredGeometry = s.g; Doc.OnObject(3, o); }
+            if ((object)o.StoredAttributes != s.a || (object?)o.MeshParameters != s.mp) { (o.StoredAttributes, o.MeshParameters) = (s.a, s.mp); Doc.OnObject(4, o); }
         }
     }
 }

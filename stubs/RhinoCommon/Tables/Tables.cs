@@ -143,7 +143,7 @@ namespace Rhino.DocObjects.Tables
             var all = new List<Layer>();
             void Walk(Layer x) { all.Add(x); foreach (var c in Part.Items.Where(c => !c.IsDeleted && c.ParentLayerId == x.Id)) Walk(c); }
             Walk(l);
-            if (all.Any(x => x.Index == Doc.CurrentLayer || Doc.Objects.All.Any(o => !o.IsDeleted && o.A.LayerIndex == x.Index))) return false;
+            if (all.Any(x => x.Index == Doc.CurrentLayer || Doc.Objects.All.Any(o => !o.IsDeleted && o.StoredAttributes.LayerIndex == x.Index))) return false;
             foreach (var x in all) x.IsDeleted = true;
             Part.Touch(all.ToArray());
             return true;
@@ -168,11 +168,11 @@ namespace Rhino.DocObjects.Tables
                 if (i < 0) return;
                 made.Add(i);
                 if (duplicateObjects)
-                    foreach (var o in Doc.Objects.All.Where(o => !o.IsDeleted && !o.A.Idef && o.A.LayerIndex == x.Index).ToList())
+                    foreach (var o in Doc.Objects.All.Where(o => !o.IsDeleted && !o.StoredAttributes.Idef && o.StoredAttributes.LayerIndex == x.Index).ToList())
                     {
-                        var a = o.A.Duplicate();
+                        var a = o.StoredAttributes.Duplicate();
                         a.LayerIndex = i;
-                        Doc.Objects.Add(o.G.Duplicate(), a);
+                        Doc.Objects.Add(o.StoredGeometry.Duplicate(), a);
                     }
                 if (duplicateSublayers)
                     foreach (var s in Part.Items.Where(s => !s.IsDeleted && s.ParentLayerId == x.Id).ToList()) Copy(s, Part.Items[i].Id, false);
@@ -240,7 +240,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (Get(index) is not { IsDeleted: false } l || index == 0 || index == Doc.CurrentLinetype
                 || Doc.Layers.Part.Items.Any(x => !x.IsDeleted && x.LinetypeIndex == index)
-                || Doc.Objects.All.Any(o => !o.IsDeleted && o.A.LinetypeSource == ObjectLinetypeSource.LinetypeFromObject && o.A.LinetypeIndex == index))
+                || Doc.Objects.All.Any(o => !o.IsDeleted && o.StoredAttributes.LinetypeSource == ObjectLinetypeSource.LinetypeFromObject && o.StoredAttributes.LinetypeIndex == index))
                 return false;
             l.IsDeleted = true;
             Part.Touch(l);
@@ -298,7 +298,7 @@ namespace Rhino.DocObjects.Tables
             Part.Touch();
             foreach (var o in objects)
             {
-                var a = o!.A.Duplicate();
+                var a = o!.StoredAttributes.Duplicate();
                 a.AddToGroup(group.Index);
                 Doc.Objects.SetAttributes(o, a);
             }
@@ -347,7 +347,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (Get(idefIndex) is not { IsDeleted: false } x) return false;
             var refs = x.GetReferences(1);
-            if (refs.Any(r => r.A.Idef) || (refs.Length > 0 && !deleteReferences)) return false;
+            if (refs.Any(r => r.StoredAttributes.Idef) || (refs.Length > 0 && !deleteReferences)) return false;
             foreach (var o in refs.Concat(x.GetObjects())) Doc.Objects.Remove(o);
             x.IsDeleted = true;
             Part.Touch(x);
@@ -388,7 +388,7 @@ namespace Rhino.DocObjects.Tables
         Pos? At(Guid id) => Part.Items.FirstOrDefault(p => p.Id == id);
         bool Free(string name) => !string.IsNullOrWhiteSpace(name) && !Part.Items.Any(p => DocTable<Layer>.Same(p.Name, name));
         Dictionary<Guid, GeometryBase> Take(IEnumerable<Guid> ids) =>
-            ids.Distinct().Select(Doc.Objects.Live).Where(o => o != null).ToDictionary(o => o!.Id, o => o!.G.Duplicate());
+            ids.Distinct().Select(Doc.Objects.Live).Where(o => o != null).ToDictionary(o => o!.Id, o => o!.StoredGeometry.Duplicate());
 
         public Guid[] Ids => Part.Items.Select(p => p.Id).ToArray();
         public string? Name(Guid id) => At(id)?.Name;
@@ -408,7 +408,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (At(id) is not { } p) return false;
             foreach (var (objectId, g) in p.G)
-                if (Doc.Objects.Live(objectId) is { IsLocked: false } o && o.G.DataCRC(0) != g.DataCRC(0)) Doc.Objects.Replace(o, g.Duplicate());
+                if (Doc.Objects.Live(objectId) is { IsLocked: false } o && o.StoredGeometry.DataCRC(0) != g.DataCRC(0)) Doc.Objects.Replace(o, g.Duplicate());
             return true;
         }
 
