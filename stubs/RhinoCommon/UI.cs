@@ -13,19 +13,19 @@ public static class Panels
 
 public static class PanelIds
 {
-    static Guid G(int n) => new(0x7a5e1000 + n, 0x51a4, 0x4e0d, 0x9c, 0x3b, 0, 0, 0, 0, 0, (byte)n);
-    public static Guid ObjectProperties => G(1);
-    public static Guid Layers => G(2);
-    public static Guid Display => G(3);
-    public static Guid Materials => G(4);
-    public static Guid Environment => G(5);
-    public static Guid Texture => G(6);
-    public static Guid Libraries => G(7);
-    public static Guid Rendering => G(8);
-    public static Guid Sun => G(9);
-    public static Guid GroundPlane => G(10);
-    public static Guid LightManager => G(11);
-    public static Guid Notes => G(12);
-    public static Guid BoxEdit => G(13);
-    public static Guid FileExplorer => G(14);
+    static Guid IdFor(int n) => new(0x7a5e1000 + n, 0x51a4, 0x4e0d, 0x9c, 0x3b, 0, 0, 0, 0, 0, (byte)n);
+    public static Guid ObjectProperties => IdFor(1);
+    public static Guid Layers => IdFor(2);
+    public static Guid Display => IdFor(3);
+    public static Guid Materials => IdFor(4);
+    public static Guid Environment => IdFor(5);
+    public static Guid Texture => IdFor(6);
+    public static Guid Libraries => IdFor(7);
+    public static Guid Rendering => IdFor(8);
+    public static Guid Sun => IdFor(9);
+    public static Guid GroundPlane => IdFor(10);
+    public static Guid LightManager => IdFor(11);
+    public static Guid Notes => IdFor(12);
+    public static Guid BoxEdit => IdFor(13);
+    public static Guid FileExplorer => IdFor(14);
 }

@@ -30,9 +30,9 @@ internal static class GeometryMath
         foreach (var d in data) foreach (var b in BitConverter.GetBytes(d == 0 ? 0.0 : d)) crc = CrcTable[(crc ^ b) & 0xff] ^ (crc >> 8);
         return ~crc;
     }
-    internal static IEnumerable<double> D(Point3d p) { yield return p.X; yield return p.Y; yield return p.Z; }
-    internal static IEnumerable<double> D(IEnumerable<Point3d> ps) => ps.SelectMany(D);
-    internal static IEnumerable<double> D(Plane p) => D(new[] { p.Origin, (Point3d)p.XAxis, (Point3d)p.YAxis });
+    internal static IEnumerable<double> Coordinates(Point3d p) { yield return p.X; yield return p.Y; yield return p.Z; }
+    internal static IEnumerable<double> Coordinates(IEnumerable<Point3d> ps) => ps.SelectMany(Coordinates);
+    internal static IEnumerable<double> Coordinates(Plane p) => Coordinates(new[] { p.Origin, (Point3d)p.XAxis, (Point3d)p.YAxis });
     internal static Vector3d Newell(IList<Point3d> q)
     {
         var n = Vector3d.Zero;
@@ -112,7 +112,7 @@ public class Point : GeometryBase
     public Point3d Location { get; set; }
     public override bool Transform(Transform xform) { Location = xform * Location; return true; }
     internal override IEnumerable<Point3d> BoxPoints() => new[] { Location };
-    internal override IEnumerable<double> Data() => GeometryMath.D(Location);
+    internal override IEnumerable<double> Data() => GeometryMath.Coordinates(Location);
 }
 
 public class Hatch : GeometryBase
@@ -142,7 +142,7 @@ public abstract class AnnotationBase : GeometryBase
         Plane = p; TextHeight *= s; return true;
     }
     internal override IEnumerable<Point3d> BoxPoints() => Frame();
-    internal override IEnumerable<double> Data() => GeometryMath.D(Plane).Append(TextHeight).Concat(PlainText.Select(c => (double)c));
+    internal override IEnumerable<double> Data() => GeometryMath.Coordinates(Plane).Append(TextHeight).Concat(PlainText.Select(c => (double)c));
 }
 
 public class TextEntity : AnnotationBase
@@ -170,5 +170,5 @@ public class Light : GeometryBase
     public Vector3d Direction { get; set; } = -Vector3d.ZAxis;
     public override bool Transform(Transform xform) { Location = xform * Location; Direction = xform * Direction; return true; }
     internal override IEnumerable<Point3d> BoxPoints() => new[] { Location };
-    internal override IEnumerable<double> Data() => GeometryMath.D(new[] { Location, (Point3d)Direction }).Concat(new double[] { (int)LightStyle, IsEnabled ? 1 : 0, Intensity, Diffuse.ToArgb() });
+    internal override IEnumerable<double> Data() => GeometryMath.Coordinates(new[] { Location, (Point3d)Direction }).Concat(new double[] { (int)LightStyle, IsEnabled ? 1 : 0, Intensity, Diffuse.ToArgb() });
 }

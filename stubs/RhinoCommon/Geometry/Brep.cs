@@ -138,7 +138,7 @@ public class Brep : GeometryBase, IFacets
     }
     internal override void Deep() { Points = new(Points); Polygons = new(Polygons); }
     internal override IEnumerable<Point3d> BoxPoints() => Points;
-    internal override IEnumerable<double> Data() => GeometryMath.D(Points).Concat(Polygons.SelectMany(f => f.Select(i => (double)i).Append(-1)));
+    internal override IEnumerable<double> Data() => GeometryMath.Coordinates(Points).Concat(Polygons.SelectMany(f => f.Select(i => (double)i).Append(-1)));
 }
 
 public class Surface : GeometryBase

@@ -11,7 +11,7 @@ public abstract class Curve : GeometryBase
     public abstract Point3d PointAt(double t);
     public abstract int Degree { get; }
     public abstract NurbsCurve? ToNurbsCurve();
-    // Span ends in parameter; Vs: the vertices when the curve is exactly piecewise linear between its breaks.
+    // Span ends in parameter; Vertices: the vertices when the curve is exactly piecewise linear between its breaks.
     internal abstract double[] Breaks();
     internal virtual Point3d[]? Vertices => null;
     internal virtual int SamplesPerSpan => Vertices != null ? 1 : 48;
@@ -158,7 +158,7 @@ public abstract class Curve : GeometryBase
         }
         return r;
     }
-    internal override IEnumerable<double> Data() => GeometryMath.D(SamplePoints(SamplesPerSpan)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
+    internal override IEnumerable<double> Data() => GeometryMath.Coordinates(SamplePoints(SamplesPerSpan)).Append(Domain.T0).Append(Domain.T1).Append(Degree);
 }
 
 public class LineCurve : Curve

@@ -98,7 +98,7 @@ public class Mesh : GeometryBase, IFacets
         return true;
     }
     internal override IEnumerable<Point3d> BoxPoints() => Vertices.Select(v => (Point3d)v);
-    internal override IEnumerable<double> Data() => BoxPoints().SelectMany(GeometryMath.D).Concat(Faces.SelectMany(f => new double[] { f.A, f.B, f.C, f.D }));
+    internal override IEnumerable<double> Data() => BoxPoints().SelectMany(GeometryMath.Coordinates).Concat(Faces.SelectMany(f => new double[] { f.A, f.B, f.C, f.D }));
 
     // One mesh for the whole Brep: each face gets its own vertices and its plane's normal; a convex quad stays a quad.
     public static Mesh[]? CreateFromBrep(Brep brep, MeshingParameters meshingParameters)

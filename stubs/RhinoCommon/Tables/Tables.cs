@@ -380,7 +380,7 @@ namespace Rhino.DocObjects.Tables
     // Save remembers the objects' geometry; Restore puts it back.
     public sealed class NamedPositionTable
     {
-        internal sealed record Pos(Guid Id, string Name, Dictionary<Guid, GeometryBase> G);
+        internal sealed record Pos(Guid Id, string Name, Dictionary<Guid, GeometryBase> Geometry);
         readonly RhinoDoc Doc;
         readonly Part<Pos> Part;
         internal NamedPositionTable(RhinoDoc doc) { Doc = doc; Part = new Part<Pos>(doc, null, null); }
@@ -392,7 +392,7 @@ namespace Rhino.DocObjects.Tables
 
         public Guid[] Ids => Part.Items.Select(p => p.Id).ToArray();
         public string? Name(Guid id) => At(id)?.Name;
-        public Guid[]? ObjectIds(Guid id) => At(id)?.G.Keys.ToArray();
+        public Guid[]? ObjectIds(Guid id) => At(id)?.Geometry.Keys.ToArray();
 
         public Guid Save(string name, IEnumerable<Guid> objectIds)
         {
@@ -407,12 +407,12 @@ namespace Rhino.DocObjects.Tables
         public bool Restore(Guid id)
         {
             if (At(id) is not { } p) return false;
-            foreach (var (objectId, g) in p.G)
+            foreach (var (objectId, g) in p.Geometry)
                 if (Doc.Objects.Live(objectId) is { IsLocked: false } o && o.StoredGeometry.DataCRC(0) != g.DataCRC(0)) Doc.Objects.Replace(o, g.Duplicate());
             return true;
         }
 
-        public bool Update(Guid id) => Change(id, p => p with { G = Take(p.G.Keys) });
+        public bool Update(Guid id) => Change(id, p => p with { Geometry = Take(p.Geometry.Keys) });
         public bool Rename(Guid id, string name) => Free(name) && Change(id, p => p with { Name = name });
         public bool Delete(Guid id) => Change(id, null);
 
